@@ -2078,12 +2078,7 @@ public class InstanceController
         string baseName = Path.GetFileName(normalizedPath);
         if (string.IsNullOrEmpty(baseName))
             baseName = normalizedPath;
-        string name = baseName;
-
-        int ind = 1;
-        while (Instances.Any(i => string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase)) ||
-               Registry.CurrentUser.OpenSubKey("SOFTWARE\\" + appName + "\\Instances\\" + name) != null)
-            name = $"{baseName}_{ind++}";
+        string name = UniqueInstanceName(baseName);
 
         // The position is computed from the instance's own Width and Height, so the whole frame
         // fits the working area.
@@ -2106,6 +2101,17 @@ public class InstanceController
         _subWindowsPtr.Add(new WindowInteropHelper(window).Handle);
 
         ApplyBlurPreferenceFromRegistry();
+    }
+
+    /// <summary>baseName, or baseName_1, _2 and so on when a frame in memory or in the registry has it.</summary>
+    public string UniqueInstanceName(string baseName)
+    {
+        string name = baseName;
+        int ind = 1;
+        while (Instances.Any(i => string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase)) ||
+               Registry.CurrentUser.OpenSubKey("SOFTWARE\\" + appName + "\\Instances\\" + name) != null)
+            name = $"{baseName}_{ind++}";
+        return name;
     }
 
     // ==========================================================
@@ -3414,10 +3420,10 @@ public class InstanceController
                 if (groupItems.Count == 0) continue;
 
                 // Find an existing container frame for this group's main keyword
-                string groupMain = DesktopOrganizerAi.MainKeyword(group.Name);
+                string groupMain = DesktopOrganizerAi.GetCategoryBucket(group.Name);
                 var existingInstance = Instances.FirstOrDefault(i =>
                     i.IsShortcutsOnly && !string.IsNullOrEmpty(i.CategoryKey)
-                                      && string.Equals(DesktopOrganizerAi.MainKeyword(i.CategoryKey),
+                                      && string.Equals(DesktopOrganizerAi.GetCategoryBucket(i.CategoryKey),
                                                         groupMain, StringComparison.OrdinalIgnoreCase));
 
                 if (existingInstance != null)

@@ -33,7 +33,7 @@ public partial class MapDialog : Wpf.Ui.Controls.FluentWindow
 
         try
         {
-            var env = await WebView2Runtime.Create();
+            var env = await Util.WebView2Environment.GetAsync();
             await MapWebView.EnsureCoreWebView2Async(env);
             MapWebView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
             MapWebView.CoreWebView2.WebMessageReceived += CoreWebView2_WebMessageReceived;

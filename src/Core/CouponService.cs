@@ -8,7 +8,7 @@ namespace obleTor.Core;
 
 public static class CouponService
 {
-    private const string RedeemUrl = "https://licensing.example/api/coupon/redeem";
+    private static string RedeemUrl => LicenseService.LicensingBaseUrl + "/api/coupon/redeem";
 
     public static async Task<CouponRedeemResult> RedeemAsync(string code, string email)
     {

@@ -56,7 +56,7 @@ namespace obleTor.Core
             catch { return null; }
         }
 
-        public static async Task<bool> ConnectAsync(CancellationToken cancellationToken)
+        public static async Task<bool> ConnectAsync(CancellationToken cancellationToken = default)
         {
             var result = await MicrosoftOAuthFlow.AuthenticateEmailAsync(cancellationToken);
             // A failed sign-in, or one with no refresh token, returns before anything is written,

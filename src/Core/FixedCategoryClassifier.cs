@@ -187,7 +187,7 @@ public static class FixedCategoryClassifier
     // Returns one embedding per category label. The on-disk cache is reused when its hash
     // matches the current model path and category list; otherwise every label is embedded
     // again and the cache is rewritten.
-    internal static Dictionary<string, float[]> Build(LLamaEmbedder embedder)
+    internal static Dictionary<string, float[]> GetPrototypes(LLamaEmbedder embedder)
     {
         var currentHash = CacheKey();
         if (File.Exists(CacheFile))
@@ -213,7 +213,7 @@ public static class FixedCategoryClassifier
         foreach (var (main, sub) in Categories.Distinct())
         {
             var label = PairLabel(main, sub);
-            vectors[label] = DesktopOrganizerAi.EmbedQuery(embedder, label);
+            vectors[label] = DesktopOrganizerAi.EmbedDocument(embedder, label);
         }
 
         try

@@ -3043,5 +3043,23 @@ namespace obleTor.Properties {
                 return ResourceManager.GetString("ActionMqtt.MissingFields", resourceCulture);
             }
         }
+        
+        public static string obleTor_Update_UpToDate {
+            get {
+                return ResourceManager.GetString("obleTor.Update.UpToDate", resourceCulture);
+            }
+        }
+        
+        public static string obleTor_Update_CheckFailed {
+            get {
+                return ResourceManager.GetString("obleTor.Update.CheckFailed", resourceCulture);
+            }
+        }
+        
+        public static string obleTor_Update_InstallButton {
+            get {
+                return ResourceManager.GetString("obleTor.Update.InstallButton", resourceCulture);
+            }
+        }
     }
 }

@@ -19,9 +19,9 @@ namespace obleTor.Shaders
         public static readonly DependencyProperty InputProperty =
             ShaderEffect.RegisterPixelShaderSamplerProperty("Input", typeof(GrayscaleEffect), 0);
 
-        public System.Drawing.Brush Input
+        public System.Windows.Media.Brush Input
         {
-            get { return (System.Drawing.Brush)GetValue(InputProperty); }
+            get { return (System.Windows.Media.Brush)GetValue(InputProperty); }
             set { SetValue(InputProperty, value); }
         }
 

@@ -49,7 +49,7 @@ public static class MicrosoftOAuthFlow
     public static Task<OAuthPkceLoopbackFlow.OAuthResult> AuthenticateAsync(CancellationToken cancellationToken)
         => OAuthPkceLoopbackFlow.AuthenticateAsync(Config, cancellationToken);
 
-    public static Task<OAuthPkceLoopbackFlow.OAuthResult> RefreshAccessTokenAsync(string refreshToken, CancellationToken cancellationToken)
+    public static Task<OAuthPkceLoopbackFlow.OAuthResult> RefreshAccessTokenAsync(string refreshToken, CancellationToken cancellationToken = default)
         => OAuthPkceLoopbackFlow.RefreshAccessTokenAsync(Config, refreshToken, cancellationToken);
 
     public static Task RevokeAsync(string refreshToken)
