@@ -28,7 +28,11 @@ public static class DockAiModel
     /// </summary>
     public const string DefaultEmbeddingModelFilename = "embeddinggemma-300M-Q8_0.gguf";
 
-    private const string ModelManifestUrl = "https://updates.example/model/model.json";
+    private const string DefaultModelManifestUrl = "https://updates.example/model/model.json";
+
+    // OBLETOR_MODEL_MANIFEST_URL and OBLETOR_MODEL_URL, when set, replace the manifest and default model addresses.
+    private static string ModelManifestUrl =>
+        Environment.GetEnvironmentVariable("OBLETOR_MODEL_MANIFEST_URL") ?? DefaultModelManifestUrl;
 
     public static string EmbeddingModelFilename
     {
@@ -65,7 +69,7 @@ public static class DockAiModel
 
     private static ModelInfo DefaultModelInfo => new()
     {
-        Url = DefaultEmbeddingModelUrl,
+        Url = Environment.GetEnvironmentVariable("OBLETOR_MODEL_URL") ?? DefaultEmbeddingModelUrl,
         Filename = DefaultEmbeddingModelFilename,
         RequiredFreeBytes = DefaultEmbeddingModelRequiredFreeBytes
     };

@@ -12,21 +12,25 @@ namespace obleTor.Core;
 /// </summary>
 public static class FolderListing
 {
-    public static List<FileItem> Load(Instance instance)
+    public static List<FileItem> Load(Instance instance) =>
+        Sort(List(instance.Folder, instance.ShowHiddenFiles, instance.ShowFileExtension, instance.FileFilterRegex, instance.FileFilterHideRegex),
+            instance.SortBy, instance.FolderOrder);
+
+    internal static List<FileItem> List(string folder, bool showHidden, bool showExtension, string showRegex, string hideRegex)
     {
-        var dir = new DirectoryInfo(instance.Folder);
+        var dir = new DirectoryInfo(folder);
         var items = new List<FileItem>();
         foreach (var entry in dir.EnumerateFileSystemInfos())
         {
             if (entry.Name.Equals(InstanceController.DesktopMetaFileName, StringComparison.OrdinalIgnoreCase)) continue;
-            if (!instance.ShowHiddenFiles && (entry.Attributes & (FileAttributes.Hidden | FileAttributes.System)) != 0) continue;
-            if (instance.FileFilterRegex.Length > 0 && !Regex.IsMatch(entry.Name, instance.FileFilterRegex, RegexOptions.IgnoreCase)) continue;
-            if (instance.FileFilterHideRegex.Length > 0 && Regex.IsMatch(entry.Name, instance.FileFilterHideRegex, RegexOptions.IgnoreCase)) continue;
+            if (!showHidden && (entry.Attributes & (FileAttributes.Hidden | FileAttributes.System)) != 0) continue;
+            if (showRegex.Length > 0 && !Regex.IsMatch(entry.Name, showRegex, RegexOptions.IgnoreCase)) continue;
+            if (hideRegex.Length > 0 && Regex.IsMatch(entry.Name, hideRegex, RegexOptions.IgnoreCase)) continue;
 
             bool isFolder = entry is DirectoryInfo;
             long size = entry is FileInfo file ? file.Length : 0;
             string extension = isFolder ? "" : entry.Extension;
-            bool hideExtension = !instance.ShowFileExtension || extension.Equals(".lnk", StringComparison.OrdinalIgnoreCase);
+            bool hideExtension = !showExtension || extension.Equals(".lnk", StringComparison.OrdinalIgnoreCase);
             items.Add(new FileItem
             {
                 FullPath = entry.FullName,
@@ -40,7 +44,7 @@ public static class FolderListing
                 FileType = extension,
             });
         }
-        return Sort(items, instance.SortBy, instance.FolderOrder);
+        return items;
     }
 
     public static List<FileItem> Sort(IEnumerable<FileItem> items, int sortBy, int folderOrder)
