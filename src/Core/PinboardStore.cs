@@ -52,4 +52,13 @@ public class PinboardStore
 
     public void Add(PinboardItem item) { Items.Add(item); Save(); }
     public void Remove(PinboardItem item) { Items.Remove(item); Save(); }
+
+    /// <summary>The cards whose reminder time has passed by now; their reminders are cleared and saved.</summary>
+    public List<PinboardItem> TakeDueReminders(DateTime now)
+    {
+        List<PinboardItem> due = Items.Where(i => i.ReminderAt <= now).ToList();
+        foreach (PinboardItem item in due) item.ReminderAt = null;
+        if (due.Count > 0) Save();
+        return due;
+    }
 }
