@@ -890,7 +890,7 @@ public class InstanceController
 
         // Create frame instance pointing straight at the container
         if (!recoverExistingInstance)
-            AddInstanceWithFolder(targetDir);
+            AddInstanceWithFolder(targetDir, true);
     }
 
     /// <summary>
@@ -1429,11 +1429,16 @@ public class InstanceController
         {
             // Re-pointing uses the shell link COM object through IShellLinkW: the existing .lnk is
             // loaded, SetPath is given the new location, and the result is saved over the old
-            // file. Errors are ignored, and the rename of the original is kept either way.
-            var sl = (obleTorWindow.IShellLinkW)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00021401-0000-0000-C000-000000000046")));
-            ((obleTorWindow.IPersistFile)sl).Load(dotLnkPath, 0);
-            sl.SetPath(newPath);
-            ((obleTorWindow.IPersistFile)sl).Save(dotLnkPath, true);
+            // file. Errors are ignored, and the rename of the original is kept either way. It is a
+            // method of its own, so the window's COM types are loaded only when it runs.
+            static void Repoint(string dotLnkPath, string newPath)
+            {
+                var sl = (obleTorWindow.IShellLinkW)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00021401-0000-0000-C000-000000000046")));
+                ((obleTorWindow.IPersistFile)sl).Load(dotLnkPath, 0);
+                sl.SetPath(newPath);
+                ((obleTorWindow.IPersistFile)sl).Save(dotLnkPath, true);
+            }
+            Repoint(dotLnkPath, newPath);
         }
         catch { }
 
@@ -1912,8 +1917,8 @@ public class InstanceController
         // A Recycle Bin entry is recognised by a "$R" name inside a path containing
         // "$Recycle.Bin"; its info file has the same name with "$I" in place of "$R". The info
         // file's first 8 bytes hold a format number. For 2, a 4-byte character count at offset 24
-        // is followed by that many UTF-16 characters from offset 28. For 1, a fixed 260-byte field
-        // at offset 24 is read in the default code page.
+        // is followed by that many UTF-16 characters from offset 28. For 1, a fixed field of 260
+        // UTF-16 characters (520 bytes) at offset 24 holds the path up to its first null.
         string fileName = Path.GetFileName(path);
         try
         {
@@ -1944,9 +1949,9 @@ public class InstanceController
                     return fileName;
                 originalPath = Encoding.Unicode.GetString(data, 28, byteCount).TrimEnd('\0');
             }
-            else if (version == 1 && data.Length >= 284)
+            else if (version == 1 && data.Length >= 544)
             {
-                originalPath = Encoding.Default.GetString(data, 24, 260).TrimEnd('\0');
+                originalPath = Encoding.Unicode.GetString(data, 24, 520).Split('\0')[0];
             }
             else
             {
@@ -2068,7 +2073,7 @@ public class InstanceController
         }
     }
 
-    public void AddInstanceWithFolder(string folderPath)
+    public void AddInstanceWithFolder(string folderPath, bool isContainer = false)
     {
         // The frame is named after the folder's last segment; trailing slashes are trimmed first,
         // so "D:\Photos\" gives "Photos". A drive root such as "D:\" trims to "D:", which has no
@@ -2085,6 +2090,10 @@ public class InstanceController
         Instance newInstance = new Instance("empty");
         newInstance.Name = name;
         newInstance.Folder = normalizedPath;
+        // A "Desktop Items" collection opens as a container like the others (no link arrows), so
+        // RestoreAllContainerItemsStandalone finds it too.
+        newInstance.IsShortcutsOnly = isContainer;
+        newInstance.ShowShortcutArrow = !isContainer;
         var pt = GetNewInstancePosition(newInstance.Width, newInstance.Height);
         newInstance.PosX = pt.X;
         newInstance.PosY = pt.Y;

@@ -45,6 +45,7 @@ public partial class obleTorWindow
         if (Instance.ShowInGrid) FileListBox.ItemsPanel = (ItemsPanelTemplate)FindResource("GridItemsPanel");
         ReloadItems();
         WatchFolder();
+        if (Instance.IsShortcutsOnly) ShowContainerContent();
         Closed -= DisposeWatcher;
         Closed += DisposeWatcher;
     }
@@ -61,6 +62,7 @@ public partial class obleTorWindow
         }
         foreach (var item in _items)
             item.Thumbnail = ShellIcon(item.FullPath, Instance.ShowShortcutArrow);
+        if (Instance.IsShortcutsOnly) NameContainedItems();
         ApplySearch();
     }
 
@@ -170,6 +172,8 @@ public partial class obleTorWindow
         if (!_folderMode) return;
         foreach (var item in FileListBox.SelectedItems.Cast<FileItem>().ToList())
         {
+            // A container item's original goes to the Recycle Bin first; the entry itself follows.
+            if (Instance.IsShortcutsOnly) InstanceController.DeleteContainedItemOriginal(Instance.Folder, item.Name);
             try
             {
                 if (item.IsFolder)
@@ -186,6 +190,7 @@ public partial class obleTorWindow
     {
         if (!_folderMode || FileListBox.SelectedItem is not FileItem item) return;
         if (FileListBox.ItemContainerGenerator.ContainerFromItem(item) is not FrameworkElement container) return;
+        if (Instance.IsShortcutsOnly && BeginContainedRename(item, container)) return;
 
         RenameOverlayWindow.Show(this, ScreenBoundsOf(container), item.DisplayName, newName =>
         {

@@ -3061,5 +3061,11 @@ namespace obleTor.Properties {
                 return ResourceManager.GetString("obleTor.Update.InstallButton", resourceCulture);
             }
         }
+        
+        public static string ContainerContextMenu_PutBack {
+            get {
+                return ResourceManager.GetString("ContainerContextMenu.PutBack", resourceCulture);
+            }
+        }
     }
 }
