@@ -227,7 +227,8 @@ public static class GitService
         }
         else if (url.StartsWith("ssh://git@", StringComparison.OrdinalIgnoreCase))
         {
-            url = "https://" + url.Substring("ssh://git@".Length);
+            // The ssh port (ssh://git@host:2222/...) is no part of the web page's address.
+            url = "https://" + Regex.Replace(url.Substring("ssh://git@".Length), @"^([^/:]+):\d+/", "$1/");
         }
         else if (url.StartsWith("git://", StringComparison.OrdinalIgnoreCase))
         {
