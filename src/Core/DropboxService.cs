@@ -21,7 +21,8 @@ namespace obleTor.Core
     /// </summary>
     public class DropboxService : ICloudDriveService
     {
-        private const string ApiRoot = "https://api.dropboxapi.com/2";
+        /// <summary>API root; OBLETOR_DROPBOX_API_URL overrides it.</summary>
+        internal static string ApiRoot => Environment.GetEnvironmentVariable("OBLETOR_DROPBOX_API_URL") ?? "https://api.dropboxapi.com/2";
 
         private readonly string _refreshToken;
         private string? _accessToken;

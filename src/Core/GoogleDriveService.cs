@@ -9,7 +9,8 @@ namespace obleTor.Core;
 // Google Drive browsing via the Drive v3 REST API. It refreshes its own short-lived access token as needed.
 public class GoogleDriveService : ICloudDriveService
 {
-    private const string FilesEndpoint = "https://www.googleapis.com/drive/v3/files";
+    // OBLETOR_GOOGLE_DRIVE_URL overrides the Drive API root.
+    private static string FilesEndpoint => (Environment.GetEnvironmentVariable("OBLETOR_GOOGLE_DRIVE_URL") ?? "https://www.googleapis.com/drive/v3") + "/files";
 
     private readonly string _refreshToken;
     private string? _accessToken;

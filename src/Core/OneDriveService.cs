@@ -10,10 +10,11 @@ using obleTor.Util;
 
 namespace obleTor.Core;
 
-/// <summary>Microsoft OneDrive for personal accounts via Microsoft Graph (me/disk).</summary>
+/// <summary>Microsoft OneDrive for personal accounts via Microsoft Graph (me/drive).</summary>
 public class OneDriveService : ICloudDriveService
 {
-    private const string GraphRoot = "https://graph.microsoft.com/v1.0/me/disk";
+    // OBLETOR_GRAPH_URL overrides the Graph API root.
+    private static string GraphRoot => (Environment.GetEnvironmentVariable("OBLETOR_GRAPH_URL") ?? "https://graph.microsoft.com/v1.0") + "/me/drive";
 
     private readonly string _refreshToken;
     private string? _accessToken;

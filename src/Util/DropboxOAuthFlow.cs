@@ -19,10 +19,11 @@ public static class DropboxOAuthFlow
 
     private const string? ClientSecret = null;
 
-    private static readonly OAuthPkceLoopbackFlow.Config Config = new()
+    // Built on each use, so the OBLETOR_DROPBOX_* settings are read where the endpoints are used.
+    private static OAuthPkceLoopbackFlow.Config Config => new()
     {
-        AuthEndpoint = "https://www.dropbox.com/oauth2/authorize",
-        TokenEndpoint = "https://api.dropboxapi.com/oauth2/token",
+        AuthEndpoint = Environment.GetEnvironmentVariable("OBLETOR_DROPBOX_AUTH_URL") ?? "https://www.dropbox.com/oauth2/authorize",
+        TokenEndpoint = Environment.GetEnvironmentVariable("OBLETOR_DROPBOX_TOKEN_URL") ?? "https://api.dropboxapi.com/oauth2/token",
         RevokeEndpoint = null,
         ClientId = ClientId,
         ClientSecret = ClientSecret,
@@ -46,7 +47,7 @@ public static class DropboxOAuthFlow
         try
         {
             using var http = new HttpClient();
-            using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.dropboxapi.com/2/users/get_current_account");
+            using var request = new HttpRequestMessage(HttpMethod.Post, Core.DropboxService.ApiRoot + "/users/get_current_account");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
             request.Content = new StringContent("null", Encoding.UTF8, "application/json");
             using var response = await http.SendAsync(request);

@@ -13,11 +13,12 @@ public static class GoogleOAuthFlow
 
     private const string? ClientSecret = null;
 
-    private static readonly OAuthPkceLoopbackFlow.Config Config = new()
+    // Built on each use, so the OBLETOR_GOOGLE_* settings are read where the endpoints are used.
+    private static OAuthPkceLoopbackFlow.Config Config => new()
     {
-        AuthEndpoint = "https://accounts.google.com/o/oauth2/v2/auth",
-        TokenEndpoint = "https://oauth2.googleapis.com/token",
-        RevokeEndpoint = "https://oauth2.googleapis.com/revoke",
+        AuthEndpoint = Environment.GetEnvironmentVariable("OBLETOR_GOOGLE_AUTH_URL") ?? "https://accounts.google.com/o/oauth2/v2/auth",
+        TokenEndpoint = Environment.GetEnvironmentVariable("OBLETOR_GOOGLE_TOKEN_URL") ?? "https://oauth2.googleapis.com/token",
+        RevokeEndpoint = Environment.GetEnvironmentVariable("OBLETOR_GOOGLE_REVOKE_URL") ?? "https://oauth2.googleapis.com/revoke",
         ClientId = ClientId,
         ClientSecret = ClientSecret,
         Scope = "openid email https://www.googleapis.com/auth/drive.readonly",

@@ -16,22 +16,24 @@ public static class MicrosoftOAuthFlow
     // No client secret: public client flow with PKCE.
     private const string? ClientSecret = null;
 
-    private static readonly OAuthPkceLoopbackFlow.Config Config = new()
+    // Built on each use, so the OBLETOR_MICROSOFT_* settings are read where the endpoints are used.
+    private static OAuthPkceLoopbackFlow.Config Config => new()
     {
-        AuthEndpoint     = "https://login.microsoftonline.com/common/oauth2/v2.0/authorize",
-        TokenEndpoint    = "https://login.microsoftonline.com/common/oauth2/v2.0/token",
+        AuthEndpoint     = Environment.GetEnvironmentVariable("OBLETOR_MICROSOFT_AUTH_URL") ?? "https://login.microsoftonline.com/common/oauth2/v2.0/authorize",
+        TokenEndpoint    = Environment.GetEnvironmentVariable("OBLETOR_MICROSOFT_TOKEN_URL") ?? "https://login.microsoftonline.com/common/oauth2/v2.0/token",
         RevokeEndpoint   = null,
         ClientId         = ClientId,
         ClientSecret     = ClientSecret,
         LoopbackHost     = "localhost",
-        Scope            = "offline_access Files.Read",
+        // openid and profile bring the id_token that holds preferred_username.
+        Scope            = "openid profile offline_access Files.Read",
         ExtraAuthParams  = new Dictionary<string, string>(),
         ExtractAccountDisplayName = id =>
             id.TryGetProperty("preferred_username", out var p) ? p.GetString() : null,
         TimeoutMessage   = "Timed out waiting for Microsoft sign-in.",
     };
 
-    private static readonly OAuthPkceLoopbackFlow.Config EmailConfig = new()
+    private static OAuthPkceLoopbackFlow.Config EmailConfig => new()
     {
         AuthEndpoint     = Config.AuthEndpoint,
         TokenEndpoint    = Config.TokenEndpoint,
