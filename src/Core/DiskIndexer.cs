@@ -301,7 +301,6 @@ namespace obleTor.Core
                 DateModified = record.LastWriteUtc.ToLocalTime(),
                 DateCreated = record.LastWriteUtc.ToLocalTime(),
                 FileType = Path.GetExtension(path),
-                Thumbnail = PlaceholderIcons.FileIcon,
             };
         }
 

@@ -3061,5 +3061,29 @@ namespace obleTor.Properties {
                 return ResourceManager.GetString("obleTor.Update.InstallButton", resourceCulture);
             }
         }
+        
+        public static string obleTor_DiskMostUsed {
+            get {
+                return ResourceManager.GetString("obleTor.DiskMostUsed", resourceCulture);
+            }
+        }
+        
+        public static string obleTor_DiskRecentlyChanged {
+            get {
+                return ResourceManager.GetString("obleTor.DiskRecentlyChanged", resourceCulture);
+            }
+        }
+        
+        public static string obleTor_DiskLargeFiles {
+            get {
+                return ResourceManager.GetString("obleTor.DiskLargeFiles", resourceCulture);
+            }
+        }
+        
+        public static string obleTor_DiskStaleFiles {
+            get {
+                return ResourceManager.GetString("obleTor.DiskStaleFiles", resourceCulture);
+            }
+        }
     }
 }
