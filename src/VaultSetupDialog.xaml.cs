@@ -57,15 +57,7 @@ public partial class VaultSetupDialog : FluentWindow
 
         // Key derivation is deliberately slow (300k iterations), so run it off
         // the UI thread.
-        var result = await System.Threading.Tasks.Task.Run(() =>
-        {
-            byte[] vmk = VaultCryptoService.GenerateVmk();
-            byte[] salt = VaultCryptoService.GenerateSalt();
-            int iterations = 300000;
-            byte[] kek = VaultCryptoService.DeriveKek(password, salt, iterations);
-            byte[] wrappedKey = VaultCryptoService.WrapVmk(vmk, kek);
-            return (vmk, salt, iterations, wrappedKey);
-        });
+        var result = await System.Threading.Tasks.Task.Run(() => VaultCryptoService.CreateVault(password, 300000));
 
         SetBusy(false);
 

@@ -83,11 +83,7 @@ public partial class VaultUnlockDialog : FluentWindow
 
         SetBusy(true);
 
-        byte[]? vault = await System.Threading.Tasks.Task.Run(() =>
-        {
-            byte[] kek = VaultCryptoService.DeriveKek(password, salt, iterations);
-            return VaultCryptoService.UnwrapVmk(wrappedKey, kek);
-        });
+        byte[]? vault = await System.Threading.Tasks.Task.Run(() => VaultCryptoService.UnlockVault(password, salt, wrappedKey, iterations));
 
         SetBusy(false);
 

@@ -122,6 +122,23 @@ namespace obleTor.Util
         /// <summary>Unwraps a VMK from disk. Null on wrong key.</summary>
         public static byte[] UnwrapVmk(byte[] wrapped, byte[] kek) => Decrypt(wrapped, kek);
 
+        /// <summary>Vault setup: a fresh VMK and salt, and the VMK wrapped under the password's KEK.</summary>
+        public static (byte[] vmk, byte[] salt, int iterations, byte[] wrappedKey) CreateVault(string password, int iterations)
+        {
+            byte[] vmk = GenerateVmk();
+            byte[] salt = GenerateSalt();
+            byte[] kek = DeriveKek(password, salt, iterations);
+            byte[] wrappedKey = WrapVmk(vmk, kek);
+            return (vmk, salt, iterations, wrappedKey);
+        }
+
+        /// <summary>Vault unlock: the VMK, or null when the password is wrong.</summary>
+        public static byte[] UnlockVault(string password, byte[] salt, byte[] wrappedKey, int iterations)
+        {
+            byte[] kek = DeriveKek(password, salt, iterations);
+            return UnwrapVmk(wrappedKey, kek);
+        }
+
         /// <summary>
         /// Encrypts a plaintext file (e.g. one vault item) to an encrypted blob
         /// on disk under the given VMK.

@@ -6,5 +6,6 @@ public enum MessageBoxResult
 {
     None,
     Primary,
+    Secondary,
     Close,
 }
