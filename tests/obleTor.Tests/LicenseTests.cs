@@ -4,6 +4,9 @@ using LicensingServer;
 using obleTor.Core;
 using Xunit;
 
+// The tests set process-wide environment variables (service addresses, XDG folders), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace obleTor.Tests;
 
 public class LicenseTests
