@@ -39,7 +39,7 @@ public class DiskTests
             var indexer = await ScanAsync(root);
 
             Assert.Equal("large.bin", indexer.LargeFiles[0].Name);
-            Assert.Equal("97.7 KB", indexer.LargeFiles[0].DisplaySize);
+            Assert.Equal($"{97.7:0.#} KB", indexer.LargeFiles[0].DisplaySize);
             Assert.Equal("recent.txt", indexer.RecentlyChanged[0].Name);
             Assert.Equal(new[] { "old.txt" }, indexer.StaleFiles.Select(f => f.Name));
         }
