@@ -2118,7 +2118,7 @@ public class InstanceController
     // PLACEMENT AND ALIGNMENT
     // ==========================================================
 
-    private static double GetDpiScaleForPoint(System.Drawing.Point point)
+    internal static double GetDpiScaleForPoint(System.Drawing.Point point)
     {
         // Returns the effective DPI of the monitor nearest the point divided by 96, so 144 DPI
         // gives 1.5. When the monitor query fails or throws, the DPI of the screen device context
@@ -2348,7 +2348,7 @@ public class InstanceController
     /// Enumerate Desktop icon rectangles from the explorer desktop ListView.
     /// Returns empty list on any failure. Rects are in screen DIPs.
     /// </summary>
-    private static List<Rect> GetVisibleDesktopIconRects(double scale)
+    internal static List<Rect> GetVisibleDesktopIconRects(double scale)
     {
         // Desktop icons live in a SysListView32 owned by Explorer, whose SHELLDLL_DefView parent
         // is looked for under Progman first. When Progman has none, EnumWindows stops at the first

@@ -68,6 +68,7 @@ public partial class MainWindow : FluentWindow
         _controller.CheckAndApplyContextMenuAssociation();
         _controller.CheckAndApplyDesktopItemsContextMenu();
         _controller.CheckAndApplyContainerHereMarquee();
+        BuildSettings();
         PowerModeService.Initialize();
         AntiDebugService.Start();
         ((App)Application.Current).StartUpdateCheckTimer();
@@ -245,6 +246,10 @@ public partial class MainWindow : FluentWindow
 
         AddTrayItem(menu.Items, Lang.TrayContextMenu_DockAI, Lang.TrayContextMenu_DockAI_Tooltip, () => new DockAIWindow().Show());
         AddTrayItem(menu.Items, Lang.TrayContextMenu_Settings, Lang.TrayContextMenu_Settings_Tooltip, ShowSettings);
+        var startOnLogin = AddTrayItem(menu.Items, Lang.TrayContextMenu_StartOnLogin, Lang.TrayContextMenu_StartOnLogin_Tooltip, null);
+        startOnLogin.Checked = StartOnLogin;
+        startOnLogin.CheckOnClick = true;
+        startOnLogin.CheckedChanged += (_, _) => StartOnLogin = startOnLogin.Checked;
         AddTrayItem(menu.Items, Lang.TrayContextMenu_CheckUpdateButton, null,
             () => _ = Updater.CheckUpdateAsync("https://updates.example/version/version.json", true));
         AddTrayItem(menu.Items, Lang.TrayContextMenu_License, Lang.TrayContextMenu_License_Tooltip,

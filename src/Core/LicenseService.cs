@@ -37,6 +37,10 @@ public static class LicenseService
     private const string LastSeenValueName = "LastSeenUtc";
     private const string TrustedTimeValueName = "TrustedTimeUtc";
 
+    /// <summary>The root values the licence and the trial keep; a settings import leaves them alone.</summary>
+    internal static readonly string[] StoredValueNames =
+        { KeyValueName, SignatureValueName, TrialStartValueName, LastSeenValueName, TrustedTimeValueName };
+
     /// <summary>Base address of the licensing server; OBLETOR_LICENSING_URL overrides it.</summary>
     internal static string LicensingBaseUrl =>
         (Environment.GetEnvironmentVariable("OBLETOR_LICENSING_URL") ?? DefaultLicensingBase).TrimEnd('/');

@@ -3061,5 +3061,17 @@ namespace obleTor.Properties {
                 return ResourceManager.GetString("obleTor.Update.InstallButton", resourceCulture);
             }
         }
+        
+        public static string obleTorFrameSettings_BlurBackground {
+            get {
+                return ResourceManager.GetString("obleTorFrameSettings.BlurBackground", resourceCulture);
+            }
+        }
+        
+        public static string obleTorFrameSettings_BackgroundOpacity {
+            get {
+                return ResourceManager.GetString("obleTorFrameSettings.BackgroundOpacity", resourceCulture);
+            }
+        }
     }
 }
