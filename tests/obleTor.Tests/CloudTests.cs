@@ -74,6 +74,11 @@ public class CloudTests : IDisposable
         Assert.True(parent.Success, parent.ErrorMessage);
         Assert.Equal(docs.Id, parent.ParentId);
 
+        // Going up from a top-level folder lists the root again.
+        CloudParentResult top = await service.GetParentAsync(docs.Id);
+        Assert.True(top.Success, top.ErrorMessage);
+        Assert.Equal(root.Entries.Select(e => e.Name), (await service.ListFolderAsync(top.ParentId!)).Entries.Select(e => e.Name));
+
         string? link = await service.ResolveOpenUrlAsync(note);
         using var http = new HttpClient();
         Assert.Equal("hello", await http.GetStringAsync(link));
