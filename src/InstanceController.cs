@@ -1993,7 +1993,7 @@ public class InstanceController
     }
 
     /// <summary>Sanitize a name for use as a Windows file name.</summary>
-    private static string SanitizeFileName(string name)
+    internal static string SanitizeFileName(string name)
     {
         // Each character that Windows forbids in file names is replaced one for one by '_', so
         // "Q1: plan?" becomes "Q1_ plan_". Leading and trailing spaces are then trimmed. Display

@@ -32,27 +32,29 @@ public partial class obleTorWindow
         FileListBox.ContextMenuOpening += BuildContainerItemMenu;
     }
 
-    /// <summary>The meta-file line of a link, or null for an entry the container does not track.</summary>
-    private string? ContainedMetaLine(string lnkFileName)
+    private string[] ReadContainedMetaLines()
     {
         string metaPath = Path.Combine(Instance.Folder, InstanceController.DesktopMetaFileName);
-        return File.Exists(metaPath)
-            ? File.ReadAllLines(metaPath).FirstOrDefault(l => l.EndsWith("|" + lnkFileName, StringComparison.OrdinalIgnoreCase))
-            : null;
+        return File.Exists(metaPath) ? File.ReadAllLines(metaPath) : Array.Empty<string>();
     }
 
+    /// <summary>The meta-file line of a link, or null for an entry the container does not track.</summary>
+    private string? ContainedMetaLine(string lnkFileName, string[]? metaLines = null) =>
+        (metaLines ?? ReadContainedMetaLines()).FirstOrDefault(l => l.EndsWith("|" + lnkFileName, StringComparison.OrdinalIgnoreCase));
+
     /// <summary>The hidden desktop file or folder a link stands for (HIDDEN-FILE and HIDDEN-DIR lines), else null.</summary>
-    private string? ContainedOriginal(string lnkFileName) =>
-        ContainedMetaLine(lnkFileName) is { } line && line.StartsWith("HIDDEN-", StringComparison.Ordinal)
+    private string? ContainedOriginal(string lnkFileName, string[]? metaLines = null) =>
+        ContainedMetaLine(lnkFileName, metaLines) is { } line && line.StartsWith("HIDDEN-", StringComparison.Ordinal)
             ? line.Substring(line.IndexOf(':') + 1).Split('|')[0]
             : null;
 
     /// <summary>Links to hidden desktop items show the item's own name, which a rename keeps in step.</summary>
     private void NameContainedItems()
     {
+        string[] metaLines = ReadContainedMetaLines();
         foreach (var item in _items)
         {
-            if (ContainedOriginal(item.Name) is not { } original) continue;
+            if (ContainedOriginal(item.Name, metaLines) is not { } original) continue;
             item.DisplayName = Instance.ShowFileExtension || Directory.Exists(original)
                 ? Path.GetFileName(original)
                 : Path.GetFileNameWithoutExtension(original);

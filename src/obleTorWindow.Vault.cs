@@ -131,7 +131,7 @@ public partial class obleTorWindow
             try
             {
                 VaultStore.ExtractAll(Instance.Folder, _vaultKey, InstanceController.MakeCollisionFreeDestination(
-                    Path.Combine(desktop, VaultStore.SafeName(TitleTextBlock.Text)), true));
+                    Path.Combine(desktop, InstanceController.SanitizeFileName(TitleTextBlock.Text)), true));
             }
             catch (Exception ex)
             {

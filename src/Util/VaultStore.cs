@@ -71,10 +71,6 @@ public static class VaultStore
         SecureDelete.ShredFile(ItemPath(vaultFolder, item.Id, ".meta"));
     }
 
-    /// <summary>A name with the characters a file name cannot hold replaced by '_'.</summary>
-    public static string SafeName(string name) =>
-        string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
-
     /// <summary>
     /// Decrypts every item into the destination folder: a file under its name, a note as
     /// "title.txt" holding its secret; a name already there gets a number.
@@ -85,7 +81,7 @@ public static class VaultStore
         foreach (var item in List(vaultFolder, vmk))
         {
             string target = InstanceController.MakeCollisionFreeDestination(
-                Path.Combine(destination, SafeName(item.IsNote ? item.Name + ".txt" : item.Name)), false);
+                Path.Combine(destination, InstanceController.SanitizeFileName(item.IsNote ? item.Name + ".txt" : item.Name)), false);
             if (item.IsNote) File.WriteAllText(target, item.Secret);
             else VaultCryptoService.DecryptBlobToFile(ItemPath(vaultFolder, item.Id, ".data"), target, vmk);
         }
