@@ -79,7 +79,7 @@ public static class GitService
     {
         var result = new GitRepoStatus();
 
-        var status = await RunGitAsync(repoPath, "status --porcelain=v2 --branch --untracked-files=normal");
+        var status = await RunGitAsync(repoPath, "--no-optional-locks status --porcelain=v2 --branch --untracked-files=normal");
         if (status.GitNotFound)
         {
             result.GitNotFound = true;

@@ -65,6 +65,32 @@ public class GitTests
     }
 
     [Fact]
+    public async Task ReadingTheStatusLeavesTheGitFolderUntouched()
+    {
+        string repo = Directory.CreateTempSubdirectory().FullName;
+        Git(repo, "init -b main");
+        Commit(repo, "first");
+        File.WriteAllText(Path.Combine(repo, "file.txt"), "changed");
+        int events = 0;
+        using var watcher = new FileSystemWatcher(Path.Combine(repo, ".git"))
+        {
+            IncludeSubdirectories = true,
+            NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite,
+        };
+        FileSystemEventHandler count = (_, _) => Interlocked.Increment(ref events);
+        watcher.Created += count;
+        watcher.Changed += count;
+        watcher.Deleted += count;
+        watcher.EnableRaisingEvents = true;
+
+        GitRepoStatus status = await GitService.GetStatusAsync(repo);
+        await Task.Delay(500);
+
+        Assert.Equal(1, status.ModifiedCount);
+        Assert.Equal(0, events);
+    }
+
+    [Fact]
     public void RemoteUrlsBecomeWebPagesWithTheirHostLabels()
     {
         Assert.Equal(("https://github.com/owner/repo", "GitHub"), GitService.ParseRemoteUrl("git@github.com:owner/repo.git"));
