@@ -43,6 +43,7 @@ public partial class obleTorWindow
         Drop -= OnEmptyFrameDrop;
         FileListBox.ItemTemplate = (DataTemplate)FindResource(Instance.ShowInGrid ? "GridItemTemplate" : "ListItemTemplate");
         if (Instance.ShowInGrid) FileListBox.ItemsPanel = (ItemsPanelTemplate)FindResource("GridItemsPanel");
+        else FileListBox.ClearValue(ItemsControl.ItemsPanelProperty);
         ReloadItems();
         WatchFolder();
         if (Instance.IsShortcutsOnly) ShowContainerContent();

@@ -391,13 +391,43 @@ public partial class obleTorWindow : FluentWindow
             Instance.IsLocked = !Instance.IsLocked;
             Controller.WriteInstanceToKey(Instance);
         });
+        if (_folderMode) AddListingMenuItems(menu);
         menu.Items.Add(new Separator());
         AddMenuItem(menu, Lang.TitleBarContextMenu_Remove, ConfirmRemove);
     }
 
-    private static void AddMenuItem(ItemsControl menu, string header, Action onClick)
+    /// <summary>Order and view of a frame that lists a folder; each choice is saved and shown at once.</summary>
+    private void AddListingMenuItems(ContextMenu menu)
     {
-        var item = new System.Windows.Controls.MenuItem { Header = header };
+        void Change(Action set) { set(); Controller.WriteInstanceToKey(Instance); ShowContent(); }
+        menu.Items.Add(new Separator());
+        var sortBy = new System.Windows.Controls.MenuItem { Header = Lang.TitleBarContextMenu_Sortby };
+        string[] sortNames = { Lang.TitleBarContextMenu_Sortby_Name, Lang.TitleBarContextMenu_Sortby_DateModified,
+            Lang.TitleBarContextMenu_Sortby_DateCreated, Lang.TitleBarContextMenu_Sortby_FileType, Lang.TitleBarContextMenu_Sortby_FileSize };
+        for (int i = 0; i < sortNames.Length; i++)
+        {
+            int value = i + 1;
+            AddMenuItem(sortBy, sortNames[i], () => Change(() => Instance.SortBy = value), Instance.SortBy == value);
+        }
+        menu.Items.Add(sortBy);
+        var folderOrder = new System.Windows.Controls.MenuItem { Header = Lang.TitleBarContextMenu_Sortby_FolderOrder };
+        string[] orderNames = { Lang.TitleBarContextMenu_Sortby_FolderIder_First, Lang.TitleBarContextMenu_Sortby_FolderIder_Last,
+            Lang.TitleBarContextMenu_Sortby_FolderIder_None };
+        for (int i = 0; i < orderNames.Length; i++)
+        {
+            int value = i;
+            AddMenuItem(folderOrder, orderNames[i], () => Change(() => Instance.FolderOrder = value), Instance.FolderOrder == value);
+        }
+        menu.Items.Add(folderOrder);
+        AddMenuItem(menu, Lang.TitleBarContextMenu_GridView, () => Change(() => Instance.ShowInGrid = !Instance.ShowInGrid), Instance.ShowInGrid);
+        AddMenuItem(menu, Lang.TitleBarContextMenu_HiddenFiles, () => Change(() => Instance.ShowHiddenFiles = !Instance.ShowHiddenFiles), Instance.ShowHiddenFiles);
+        AddMenuItem(menu, Lang.TitleBarContextMenu_FileExtensions, () => Change(() => Instance.ShowFileExtension = !Instance.ShowFileExtension), Instance.ShowFileExtension);
+        AddMenuItem(menu, Lang.TitleBarContextMenu_HideShortcutArrows, () => Change(() => Instance.ShowShortcutArrow = !Instance.ShowShortcutArrow), !Instance.ShowShortcutArrow);
+    }
+
+    private static void AddMenuItem(ItemsControl menu, string header, Action onClick, bool isChecked = false)
+    {
+        var item = new System.Windows.Controls.MenuItem { Header = header, IsChecked = isChecked };
         item.Click += (_, _) => onClick();
         menu.Items.Add(item);
     }
