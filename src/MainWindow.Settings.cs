@@ -85,14 +85,19 @@ public partial class MainWindow
         if (dialog.ShowDialog(this) == true) RegExporter.Export(dialog.FileName);
     }
 
-    /// <summary>Writes the file's values back, reloads every frame and shows the imported switches.</summary>
+    /// <summary>Writes the file's values back, applies the Explorer verbs, reloads every frame, shows the imported
+    /// switches and re-evaluates low-power mode.</summary>
     private void ImportSettings()
     {
         var dialog = new OpenFileDialog { Filter = "JSON|*.json" };
         if (dialog.ShowDialog(this) != true) return;
         RegExporter.Import(dialog.FileName);
+        _controller.CheckAndApplyContextMenuAssociation();
+        _controller.CheckAndApplyDesktopItemsContextMenu();
+        _controller.CheckAndApplyContainerHereMarquee();
         _controller.CheckFrameWindowsLive(true);
         BuildSettings();
+        PowerModeService.Reevaluate();
     }
 
     /// <summary>The tray's Start on login switch: the program's path as a value under HKCU\...\Run.</summary>

@@ -66,6 +66,10 @@ public partial class obleTorWindow : FluentWindow
         {
             if (IsLoaded && !Instance.Minimized) { _saveTimer.Stop(); _saveTimer.Start(); }
         };
+        LocationChanged += (_, _) =>
+        {
+            if (IsLoaded) { _saveTimer.Stop(); _saveTimer.Start(); }
+        };
         PreviewMouseDown += (_, _) => KeyboardRelayWindow.ReclaimFor(this);
         Closed += (_, _) =>
         {
@@ -76,6 +80,7 @@ public partial class obleTorWindow : FluentWindow
         TitleBar.ContextMenu = new ContextMenu();
         TitleBar.ContextMenuOpening += (_, _) => BuildTitleBarMenu(TitleBar.ContextMenu);
 
+        if (Controller.HarmonyModeEnabled) _harmonyColor = WallpaperColorService.CurrentAccentColor;
         ApplyAppearance();
         ApplyCornerRadius();
         UpdateTitle();
