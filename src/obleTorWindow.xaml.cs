@@ -405,25 +405,23 @@ public partial class obleTorWindow : FluentWindow
     private void AddListingMenuItems(ContextMenu menu)
     {
         void Change(Action set) { set(); Controller.WriteInstanceToKey(Instance); ShowContent(); }
+        void AddChoices(string header, string[] names, int firstValue, int current, Action<int> set)
+        {
+            var submenu = new System.Windows.Controls.MenuItem { Header = header };
+            for (int i = 0; i < names.Length; i++)
+            {
+                int value = firstValue + i;
+                AddMenuItem(submenu, names[i], () => Change(() => set(value)), current == value);
+            }
+            menu.Items.Add(submenu);
+        }
         menu.Items.Add(new Separator());
-        var sortBy = new System.Windows.Controls.MenuItem { Header = Lang.TitleBarContextMenu_Sortby };
-        string[] sortNames = { Lang.TitleBarContextMenu_Sortby_Name, Lang.TitleBarContextMenu_Sortby_DateModified,
-            Lang.TitleBarContextMenu_Sortby_DateCreated, Lang.TitleBarContextMenu_Sortby_FileType, Lang.TitleBarContextMenu_Sortby_FileSize };
-        for (int i = 0; i < sortNames.Length; i++)
-        {
-            int value = i + 1;
-            AddMenuItem(sortBy, sortNames[i], () => Change(() => Instance.SortBy = value), Instance.SortBy == value);
-        }
-        menu.Items.Add(sortBy);
-        var folderOrder = new System.Windows.Controls.MenuItem { Header = Lang.TitleBarContextMenu_Sortby_FolderOrder };
-        string[] orderNames = { Lang.TitleBarContextMenu_Sortby_FolderIder_First, Lang.TitleBarContextMenu_Sortby_FolderIder_Last,
-            Lang.TitleBarContextMenu_Sortby_FolderIder_None };
-        for (int i = 0; i < orderNames.Length; i++)
-        {
-            int value = i;
-            AddMenuItem(folderOrder, orderNames[i], () => Change(() => Instance.FolderOrder = value), Instance.FolderOrder == value);
-        }
-        menu.Items.Add(folderOrder);
+        AddChoices(Lang.TitleBarContextMenu_Sortby, new[] { Lang.TitleBarContextMenu_Sortby_Name, Lang.TitleBarContextMenu_Sortby_DateModified,
+            Lang.TitleBarContextMenu_Sortby_DateCreated, Lang.TitleBarContextMenu_Sortby_FileType, Lang.TitleBarContextMenu_Sortby_FileSize },
+            1, Instance.SortBy, value => Instance.SortBy = value);
+        AddChoices(Lang.TitleBarContextMenu_Sortby_FolderOrder, new[] { Lang.TitleBarContextMenu_Sortby_FolderIder_First,
+            Lang.TitleBarContextMenu_Sortby_FolderIder_Last, Lang.TitleBarContextMenu_Sortby_FolderIder_None },
+            0, Instance.FolderOrder, value => Instance.FolderOrder = value);
         AddMenuItem(menu, Lang.TitleBarContextMenu_GridView, () => Change(() => Instance.ShowInGrid = !Instance.ShowInGrid), Instance.ShowInGrid);
         AddMenuItem(menu, Lang.TitleBarContextMenu_HiddenFiles, () => Change(() => Instance.ShowHiddenFiles = !Instance.ShowHiddenFiles), Instance.ShowHiddenFiles);
         AddMenuItem(menu, Lang.TitleBarContextMenu_FileExtensions, () => Change(() => Instance.ShowFileExtension = !Instance.ShowFileExtension), Instance.ShowFileExtension);
