@@ -33,7 +33,12 @@ public class ActionStore
                 Items.Add(item);
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            // The next save would overwrite the stored actions, so the unreadable file is kept beside it.
+            CrashLogger.LogDebug($"ActionStore: {_path} could not be read, kept as .bad: {ex.Message}");
+            try { File.Move(_path, _path + ".bad", true); } catch { }
+        }
     }
 
     public void Save()

@@ -27,6 +27,9 @@ namespace obleTor.Core
 
         private FileSystemWatcher _watcher;
         private CancellationTokenSource _scanCts;
+        // A walk cut short by its deadline: the folders it has still to visit and the files it found.
+        private Stack<string> _walkStack;
+        private ConcurrentDictionary<string, FileRecord> _walkFound;
         private System.Windows.Threading.DispatcherTimer _debounceTimer;
         private System.Windows.Threading.DispatcherTimer _fullRescanTimer;
         private bool _disposed;
@@ -130,9 +133,11 @@ namespace obleTor.Core
                     anyApplied = true;
                     try
                     {
+                        if (ev is RenamedEventArgs renamed)
+                            RemoveFromWorkingSet(renamed.OldFullPath);
                         if (ev.ChangeType == WatcherChangeTypes.Deleted)
                         {
-                            _workingSet.TryRemove(ev.FullPath, out _);
+                            RemoveFromWorkingSet(ev.FullPath);
                         }
                         else if (File.Exists(ev.FullPath))
                         {
@@ -155,21 +160,30 @@ namespace obleTor.Core
             }
         }
 
+        // A path that is not a file in the working set may be a folder: the files under it go too.
+        private void RemoveFromWorkingSet(string path)
+        {
+            if (_workingSet.TryRemove(path, out _)) return;
+            var prefix = path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            foreach (var key in _workingSet.Keys)
+                if (key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                    _workingSet.TryRemove(key, out _);
+        }
+
         // --- Full scan ---
 
-        private static void WalkDirectory(string root, ConcurrentDictionary<string, FileRecord> dest, DateTime deadline, CancellationToken ct)
+        // Returns false when the deadline stopped the walk; the folders left to visit stay on the stack.
+        private static bool WalkDirectory(Stack<string> stack, ConcurrentDictionary<string, FileRecord> dest, DateTime deadline, CancellationToken ct)
         {
-            var stack = new Stack<string>();
-            stack.Push(root);
             int folderCount = 0;
 
             while (stack.Count > 0)
             {
                 ct.ThrowIfCancellationRequested();
-                string currentDir = stack.Pop();
-
                 if (++folderCount % 25 == 0 && DateTime.UtcNow > deadline)
-                    return;
+                    return false;
+
+                string currentDir = stack.Pop();
 
                 IEnumerable<string> subDirs;
                 try { subDirs = Directory.EnumerateDirectories(currentDir); }
@@ -205,6 +219,7 @@ namespace obleTor.Core
                     catch { }
                 }
             }
+            return true;
         }
 
         private async Task RunFullScanAsync(int deadlineSeconds)
@@ -219,15 +234,21 @@ namespace obleTor.Core
             {
                 await Task.Run(() =>
                 {
-                    var fresh = new ConcurrentDictionary<string, FileRecord>(StringComparer.OrdinalIgnoreCase);
+                    // A walk that an earlier scan's deadline cut short goes on from where it stopped.
+                    var fresh = _walkFound ?? new ConcurrentDictionary<string, FileRecord>(StringComparer.OrdinalIgnoreCase);
+                    var stack = _walkStack ?? new Stack<string>(new[] { RootPath });
+                    _walkFound = null;
+                    _walkStack = null;
                     var deadline = DateTime.UtcNow.AddSeconds(deadlineSeconds);
 
-                    WalkDirectory(RootPath, fresh, deadline, cts.Token);
+                    bool complete = WalkDirectory(stack, fresh, deadline, cts.Token);
+                    if (!complete) { _walkStack = stack; _walkFound = fresh; }
 
                     _mutationGate.Wait(cts.Token);
                     try
                     {
-                        _workingSet.Clear();
+                        // Only a finished walk replaces the working set; a partial one adds to it.
+                        if (complete) _workingSet.Clear();
                         foreach (var kv in fresh)
                             _workingSet[kv.Key] = kv.Value;
                     }
@@ -244,8 +265,12 @@ namespace obleTor.Core
             catch (UnauthorizedAccessException) { }
             finally
             {
-                IsScanning = false;
-                ScanCompleted?.Invoke();
+                // A scan cancelled by a newer one leaves the flag and the event to that scan.
+                if (_scanCts == cts)
+                {
+                    IsScanning = false;
+                    ScanCompleted?.Invoke();
+                }
             }
         }
 
@@ -299,7 +324,7 @@ namespace obleTor.Core
                 ItemSize = record.Size,
                 DisplaySize = FormatBytes(record.Size),
                 DateModified = record.LastWriteUtc.ToLocalTime(),
-                DateCreated = record.LastWriteUtc.ToLocalTime(),
+                DateCreated = File.GetCreationTime(path),
                 FileType = Path.GetExtension(path),
             };
         }
@@ -381,6 +406,8 @@ namespace obleTor.Core
                     return MakeItem(path, rec);
                 }
 
+                foreach (var kv in snapshot.Records)
+                    _workingSet[kv.Key] = kv.Value;
                 RecentlyChanged = snapshot.RecentlyChangedPaths.Select(MakeFromSnapshot).ToList();
                 LargeFiles = snapshot.LargeFilesPaths.Select(MakeFromSnapshot).ToList();
                 StaleFiles = snapshot.StaleFilesPaths.Select(MakeFromSnapshot).ToList();

@@ -64,7 +64,7 @@ public static class GitService
 
             return (process.ExitCode == 0, stdout, stderr, false);
         }
-        catch (System.ComponentModel.Win32Exception)
+        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 2)
         {
             // ERROR_FILE_NOT_FOUND when `git` isn't on PATH.
             return (false, string.Empty, string.Empty, true);

@@ -24,34 +24,40 @@ public class GoogleDriveService : ICloudDriveService
         if (!tokenRes.Ok) return new CloudListResult { Success = false, ErrorMessage = tokenRes.Error, IsAuthError = true };
 
         string q = Uri.EscapeDataString($"'{folderId}' in parents and trashed=false");
-        string f = Uri.EscapeDataString("files(id,name,mimeType,size,modifiedTime,webViewLink)");
+        string f = Uri.EscapeDataString("nextPageToken,files(id,name,mimeType,size,modifiedTime,webViewLink)");
         string url = $"{FilesEndpoint}?q={q}&fields={f}&orderBy=folder,name&pageSize=1000";
 
-        var (ok, auth, body, err) = await AuthedGetAsync(url);
-        if (auth) return new CloudListResult { Success = false, ErrorMessage = err, IsAuthError = true };
-        if (!ok) return new CloudListResult { Success = false, ErrorMessage = err };
-
-        try
+        // A folder with more entries than one page holds comes back in pages, each naming the next.
+        var entries = new List<CloudEntry>();
+        string? pageToken = null;
+        do
         {
-            var entries = new List<CloudEntry>();
-            using var doc = JsonDocument.Parse(body!);
-            foreach (var item in doc.RootElement.GetProperty("files").EnumerateArray())
+            var (ok, auth, body, err) = await AuthedGetAsync(pageToken == null ? url : $"{url}&pageToken={Uri.EscapeDataString(pageToken)}");
+            if (auth) return new CloudListResult { Success = false, ErrorMessage = err, IsAuthError = true };
+            if (!ok) return new CloudListResult { Success = false, ErrorMessage = err };
+
+            try
             {
-                string mime = item.TryGetProperty("mimeType", out var mt) ? mt.GetString() ?? "" : "";
-                entries.Add(new CloudEntry
+                using var doc = JsonDocument.Parse(body!);
+                foreach (var item in doc.RootElement.GetProperty("files").EnumerateArray())
                 {
-                    Id = item.GetProperty("id").GetString(),
-                    Name = item.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "",
-                    IsDirectory = mime == "application/vnd.google-apps.folder",
-                    Size = item.TryGetProperty("size", out var sz) && sz.ValueKind == JsonValueKind.String
-                        && long.TryParse(sz.GetString(), out long lz) ? lz : null,
-                    Modified = item.TryGetProperty("modifiedTime", out var mod) && DateTime.TryParse(mod.GetString(), out var dt) ? dt : null,
-                    WebViewLink = item.TryGetProperty("webViewLink", out var wl) ? wl.GetString() : null
-                });
+                    string mime = item.TryGetProperty("mimeType", out var mt) ? mt.GetString() ?? "" : "";
+                    entries.Add(new CloudEntry
+                    {
+                        Id = item.GetProperty("id").GetString(),
+                        Name = item.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "",
+                        IsDirectory = mime == "application/vnd.google-apps.folder",
+                        Size = item.TryGetProperty("size", out var sz) && sz.ValueKind == JsonValueKind.String
+                            && long.TryParse(sz.GetString(), out long lz) ? lz : null,
+                        Modified = item.TryGetProperty("modifiedTime", out var mod) && DateTime.TryParse(mod.GetString(), out var dt) ? dt : null,
+                        WebViewLink = item.TryGetProperty("webViewLink", out var wl) ? wl.GetString() : null
+                    });
+                }
+                pageToken = doc.RootElement.TryGetProperty("nextPageToken", out var next) ? next.GetString() : null;
             }
-            return new CloudListResult { Success = true, Entries = entries };
-        }
-        catch (Exception ex) { return new CloudListResult { Success = false, ErrorMessage = ex.Message }; }
+            catch (Exception ex) { return new CloudListResult { Success = false, ErrorMessage = ex.Message }; }
+        } while (pageToken != null);
+        return new CloudListResult { Success = true, Entries = entries };
     }
 
     public async Task<CloudParentResult> GetParentAsync(string fileId)

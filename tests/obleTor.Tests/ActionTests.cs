@@ -122,4 +122,27 @@ public class ActionTests
         Assert.False(success);
         Assert.False(string.IsNullOrEmpty(error));
     }
+
+    [Fact]
+    public void AnUnreadableActionFileIsKeptWhenTheFrameSavesAgain()
+    {
+        string name = "test-" + Guid.NewGuid().ToString("N");
+        string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "obleTor", "Actions", name + ".json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, "[{\"Kind\":");
+        try
+        {
+            var store = new ActionStore(name);
+            Assert.Empty(store.Items);
+            store.Add(Bash("true"));
+
+            Assert.Equal("[{\"Kind\":", File.ReadAllText(path + ".bad"));
+            Assert.Equal("true", Assert.Single(new ActionStore(name).Items).ShellCommand);
+        }
+        finally
+        {
+            File.Delete(path);
+            File.Delete(path + ".bad");
+        }
+    }
 }

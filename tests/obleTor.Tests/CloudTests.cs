@@ -14,7 +14,7 @@ public class CloudTests : IDisposable
 
     private readonly CloudStandIn _server;
 
-    // A: empty folder, Docs: note.txt (5 bytes), b.txt (3 bytes): three entries, two Dropbox pages.
+    // A: empty folder, Docs: note.txt (5 bytes), b.txt (3 bytes): three entries, two Dropbox or Drive pages.
     public CloudTests()
     {
         string root = Directory.CreateTempSubdirectory().FullName;
@@ -38,7 +38,7 @@ public class CloudTests : IDisposable
     public Task DropboxListsAcrossPagesFindsAParentAndOpensAFile() => BrowseAsync(new DropboxService(_server.IssueRefreshToken()));
 
     [Fact]
-    public Task GoogleDriveListsFindsAParentAndOpensAFile() => BrowseAsync(new GoogleDriveService(_server.IssueRefreshToken()));
+    public Task GoogleDriveListsAcrossPagesFindsAParentAndOpensAFile() => BrowseAsync(new GoogleDriveService(_server.IssueRefreshToken()));
 
     [Fact]
     public Task OneDriveListsFindsAParentAndOpensAFile() => BrowseAsync(new OneDriveService(_server.IssueRefreshToken()));

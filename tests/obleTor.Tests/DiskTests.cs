@@ -1,3 +1,4 @@
+using System.Reflection;
 using obleTor.Core;
 using obleTor.Util;
 using Xunit;
@@ -17,6 +18,10 @@ public class DiskTests
         File.Delete(DiskIndexPaths.Combine(indexer.VolumeSerial + ".json"));
         return indexer;
     }
+
+    /// <summary>Calls one of the indexer's own steps: a scan with its deadline, a watcher event, the debounced drain.</summary>
+    private static object? Call(DiskIndexer indexer, string method, params object?[] args)
+        => typeof(DiskIndexer).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(indexer, args);
 
     private static string Write(string path, int size, double ageDays)
     {
@@ -79,6 +84,52 @@ public class DiskTests
             var indexer = await ScanAsync(root);
 
             Assert.Equal(new[] { "a.txt" }, indexer.LargeFiles.Select(f => f.Name));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
+    public async Task AScanCutShortByItsDeadlineKeepsTheListsAndGoesOnAtTheNextScan()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            for (int i = 0; i < 30; i++) Write(Path.Combine(root, $"d{i}", $"f{i}.txt"), 1, 1);
+            var indexer = await ScanAsync(root);
+            Assert.Equal(30, indexer.LargeFiles.Count);
+
+            // A deadline of 0 s stops the walk at its 25th folder.
+            await (Task)Call(indexer, "RunFullScanAsync", 0)!;
+            Assert.Equal(30, indexer.LargeFiles.Count);
+
+            var fresh = new DiskIndexer(root) { VolumeSerial = indexer.VolumeSerial };
+            await (Task)Call(fresh, "RunFullScanAsync", 0)!;
+            Assert.InRange(fresh.LargeFiles.Count, 1, 29);
+            await (Task)Call(fresh, "RunFullScanAsync", 0)!;
+            Assert.Equal(30, fresh.LargeFiles.Count);
+            File.Delete(DiskIndexPaths.Combine(indexer.VolumeSerial + ".json"));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
+    public async Task RenamedFilesAndDeletedFoldersLeaveTheLists()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            Write(Path.Combine(root, "a.txt"), 1, 1);
+            Write(Path.Combine(root, "sub", "b.txt"), 2, 1);
+            Write(Path.Combine(root, "sub", "deeper", "c.txt"), 3, 1);
+            var indexer = await ScanAsync(root);
+
+            File.Move(Path.Combine(root, "a.txt"), Path.Combine(root, "renamed.txt"));
+            Directory.Delete(Path.Combine(root, "sub"), true);
+            Call(indexer, "OnWatcherRenamed", null, new RenamedEventArgs(WatcherChangeTypes.Renamed, root, "renamed.txt", "a.txt"));
+            Call(indexer, "OnWatcherEvent", null, new FileSystemEventArgs(WatcherChangeTypes.Deleted, root, "sub"));
+            Call(indexer, "DrainPendingEvents");
+
+            Assert.Equal(new[] { "renamed.txt" }, indexer.LargeFiles.Select(f => f.Name));
         }
         finally { Directory.Delete(root, true); }
     }
