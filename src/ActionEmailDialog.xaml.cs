@@ -60,15 +60,17 @@ public partial class ActionEmailDialog : FluentWindow
 
         if (connected)
         {
-            // Focus is queued at Input priority inside Loaded so the text box is laid out and can
-            // take keyboard focus.
-            Loaded += (_, _) => Dispatcher.BeginInvoke(
+            // Focus is queued at Input priority, inside Loaded while the window is not loaded yet, so
+            // the text box is laid out and can take keyboard focus.
+            void FocusName() => Dispatcher.BeginInvoke(
                 System.Windows.Threading.DispatcherPriority.Input,
                 new Action(() =>
                 {
                     NameTextBox.Focus();
                     Keyboard.Focus(NameTextBox);
                 }));
+            if (IsLoaded) FocusName();
+            else Loaded += (_, _) => FocusName();
         }
     }
 

@@ -270,7 +270,7 @@ public class InstanceController
                 settings.SetValue("GrayScaleEnabled", instance.GrayScaleEnabled);
                 settings.SetValue("GrayScaleEnabled_InactiveOnly", instance.GrayScaleEnabled_InactiveOnly);
                 settings.SetValue("Minimized", instance.Minimized);
-                settings.SetValue("Folder", instance.Folder);
+                if (instance.Folder != null) settings.SetValue("Folder", instance.Folder);
                 settings.SetValue("IsShortcutsOnly", instance.IsShortcutsOnly);
                 settings.SetValue("IsDisk", instance.IsDisk);
                 if (instance.DiskVolumeSerial != null)
@@ -300,8 +300,8 @@ public class InstanceController
             if (instance.CloudAccountEmail != null) settings.SetValue("CloudAccountEmail", instance.CloudAccountEmail);
             if (instance.CloudRefreshTokenEncrypted != null) settings.SetValue("CloudRefreshTokenEncrypted", instance.CloudRefreshTokenEncrypted);
             settings.SetValue("CloudCurrentFolderId", instance.CloudCurrentFolderId);
-                settings.SetValue("TitleFontFamily", instance.TitleFontFamily);
-                settings.SetValue("ItemFontFamily", instance.ItemFontFamily);
+                if (instance.TitleFontFamily != null) settings.SetValue("TitleFontFamily", instance.TitleFontFamily);
+                if (instance.ItemFontFamily != null) settings.SetValue("ItemFontFamily", instance.ItemFontFamily);
                 settings.SetValue("ShowHiddenFiles", instance.ShowHiddenFiles);
                 settings.SetValue("LastAccesedToFirstRow", instance.LastAccesedToFirstRow);
                 settings.SetValue("EnableCustomItemsOrder", instance.EnableCustomItemsOrder);
@@ -318,9 +318,9 @@ public class InstanceController
                 settings.SetValue("SnapWidthToIconWidth", instance.SnapWidthToIconWidth);
                 settings.SetValue("SnapWidthToIconWidth_PlusScrollbarWidth", instance.SnapWidthToIconWidth_PlusScrollbarWidth);
                 settings.SetValue("CheckFolderSize", instance.CheckFolderSize);
-                settings.SetValue("TitleBarColor", instance.TitleBarColor);
-                settings.SetValue("TitleTextColor", instance.TitleTextColor);
-                settings.SetValue("ActiveTitleTextColor", instance.ActiveTitleTextColor);
+                if (instance.TitleBarColor != null) settings.SetValue("TitleBarColor", instance.TitleBarColor);
+                if (instance.TitleTextColor != null) settings.SetValue("TitleTextColor", instance.TitleTextColor);
+                if (instance.ActiveTitleTextColor != null) settings.SetValue("ActiveTitleTextColor", instance.ActiveTitleTextColor);
                 settings.SetValue("TitleTextAlignment", instance.TitleTextAlignment.ToString());
                 if (instance.TitleText != null) settings.SetValue("TitleText", instance.TitleText);
                 // A null CategoryKey deletes the stored value instead of skipping it. Otherwise, a
@@ -328,18 +328,18 @@ public class InstanceController
                 // and InitInstances would translate it into the title again.
                 if (instance.CategoryKey != null) settings.SetValue("CategoryKey", instance.CategoryKey);
                 else settings.DeleteValue("CategoryKey", false);
-                settings.SetValue("BorderColor", instance.BorderColor);
+                if (instance.BorderColor != null) settings.SetValue("BorderColor", instance.BorderColor);
                 settings.SetValue("BorderEnabled", instance.BorderEnabled);
                 settings.SetValue("ActiveBorderEnabled", instance.ActiveBorderEnabled);
                 settings.SetValue("ActiveBackgroundEnabled", instance.ActiveBackgroundEnabled);
                 settings.SetValue("ActiveTitleTextEnabled", instance.ActiveTitleTextEnabled);
-                settings.SetValue("FileFilterRegex", instance.FileFilterRegex);
-                settings.SetValue("FileFilterHideRegex", instance.FileFilterHideRegex);
-                settings.SetValue("ListViewBackgroundColor", instance.ListViewBackgroundColor);
-                settings.SetValue("ActiveBackgroundColor", instance.ActiveBackgroundColor);
-                settings.SetValue("ActiveBorderColor", instance.ActiveBorderColor);
-                settings.SetValue("ListViewFontColor", instance.ListViewFontColor);
-                settings.SetValue("ListViewFontShadowColor", instance.ListViewFontShadowColor);
+                if (instance.FileFilterRegex != null) settings.SetValue("FileFilterRegex", instance.FileFilterRegex);
+                if (instance.FileFilterHideRegex != null) settings.SetValue("FileFilterHideRegex", instance.FileFilterHideRegex);
+                if (instance.ListViewBackgroundColor != null) settings.SetValue("ListViewBackgroundColor", instance.ListViewBackgroundColor);
+                if (instance.ActiveBackgroundColor != null) settings.SetValue("ActiveBackgroundColor", instance.ActiveBackgroundColor);
+                if (instance.ActiveBorderColor != null) settings.SetValue("ActiveBorderColor", instance.ActiveBorderColor);
+                if (instance.ListViewFontColor != null) settings.SetValue("ListViewFontColor", instance.ListViewFontColor);
+                if (instance.ListViewFontShadowColor != null) settings.SetValue("ListViewFontShadowColor", instance.ListViewFontShadowColor);
                 settings.SetValue("Opacity", instance.Opacity);
                 settings.SetValue("SortBy", instance.SortBy);
                 settings.SetValue("FolderOrder", instance.FolderOrder);
@@ -354,7 +354,11 @@ public class InstanceController
                 settings.SetValue("TitleFontSize", instance.TitleFontSize);
             }
         }
-        catch (Exception) { }
+        catch (Exception)
+        {
+            // A failed write keeps the old key, so the frame's settings are not lost.
+            return;
+        }
 
         // Delete old key after the new data is written
         Registry.CurrentUser.DeleteSubKeyTree("SOFTWARE\\" + appName + "\\Instances\\" + oldKey, false);
@@ -1256,7 +1260,8 @@ public class InstanceController
         }
 
         // Every subfolder is moved to the Desktop, with " (1)", " (2)" and so on appended while a
-        // directory of that name exists. A failed move leaves the folder where it is.
+        // directory of that name exists, and copied when the Desktop is on another drive. A failed
+        // move leaves the folder where it is.
         foreach (var dir in Directory.GetDirectories(frameFolder))
         {
             string name = Path.GetFileName(dir);
@@ -1264,7 +1269,7 @@ public class InstanceController
             int num = 1;
             while (Directory.Exists(destination))
                 destination = Path.Combine(desktopPath, $"{name} ({num++})");
-            try { Directory.Move(dir, destination); } catch { }
+            try { MoveDirectoryAcrossVolumes(dir, destination); } catch { }
         }
 
         try
@@ -2143,7 +2148,8 @@ public class InstanceController
                 return dpiX / 96.0;
         }
         catch { }
-        return System.Drawing.Graphics.FromHwnd(IntPtr.Zero).DpiX / 96.0;
+        using var screen = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
+        return screen.DpiX / 96.0;
     }
 
     /// <summary>
@@ -2219,7 +2225,9 @@ public class InstanceController
         // This first scale, from the screen device context, is only used to turn each frame's
         // centre from DIPs back into pixels to find its monitor. The ToList calls run the grouping
         // at once, so reassigning scale per monitor inside the loop does not change the groups.
-        double scale = System.Drawing.Graphics.FromHwnd(IntPtr.Zero).DpiX / 96.0;
+        double scale;
+        using (var screen = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
+            scale = screen.DpiX / 96.0;
 
         foreach (var screenGroup in _subWindows
             .Where(w => !w.Instance.Minimized && w.IsVisible)
@@ -3907,8 +3915,9 @@ public class InstanceController
                                             instance.CustomOrderFiles = customOrder
                                                 .Select(s =>
                                                 {
-                                                    string[] parts = s.Split(',');
-                                                    return Tuple.Create(parts[0], parts[1]);
+                                                    // The order value follows the last comma; a file name may hold commas.
+                                                    int comma = s.LastIndexOf(',');
+                                                    return Tuple.Create(s.Substring(0, comma), s.Substring(comma + 1));
                                                 })
                                                 .ToList();
                                         }
@@ -3956,8 +3965,9 @@ public class InstanceController
                                 try { Directory.CreateDirectory(instance.Folder); } catch { }
                                 Instances.Add(instance);
                             }
-                            else if (Registry.CurrentUser.OpenSubKey(instance.GetKeyLocation(), true) != null)
+                            else if (Registry.CurrentUser.OpenSubKey(instance.GetKeyLocation(), true) is RegistryKey instanceKey)
                             {
+                                instanceKey.Dispose();
                                 instance.IsFolderMissing = true;
                                 Instances.Add(instance);
                             }

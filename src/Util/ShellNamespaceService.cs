@@ -174,7 +174,8 @@ namespace obleTor.Util
         {
             // Failures here are swallowed so that Register still returns true once its registry
             // writes have succeeded.
-            try { Interop.SHChangeNotify(0x1000, 0x1000, IntPtr.Zero, IntPtr.Zero); }
+            // SHCNE_ASSOCCHANGED with SHCNF_FLUSH: Explorer reloads the This PC tree.
+            try { Interop.SHChangeNotify(0x08000000, 0x1000, IntPtr.Zero, IntPtr.Zero); }
             catch { }
         }
     }

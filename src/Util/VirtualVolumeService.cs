@@ -235,7 +235,9 @@ public static class VirtualVolumeService
                 UnmountLetter(letter);
                 ClearVolumeLabel(letter);
 
+                // The letter just unmounted is free again, but it belongs to the real drive now.
                 var free = GetAvailableLetters();
+                free.Remove(letter);
                 var granted = free.Count > 0 ? free[0] : '\0';
                 if (granted != '\0' && MountLetter(granted, r.BackingPath))
                 {
@@ -392,7 +394,8 @@ public static class VirtualVolumeService
                 string? label;
                 using (var k = root.OpenSubKey(sub))
                 {
-                    if (k?.GetValue("BackingPath") is not string b) continue;
+                    // A record with a Letter value is already id-keyed: a one-letter label gives a one-letter id.
+                    if (k?.GetValue("BackingPath") is not string b || k.GetValue("Letter") != null) continue;
                     backing = b;
                     label = k.GetValue("Label") as string;
                 }

@@ -87,6 +87,24 @@ public class ContainerTests : IDisposable
     }
 
     [Fact]
+    public void RestoreMovesFoldersToADesktopOnAnotherDrive()
+    {
+        // /dev/shm is its own file system, as a desktop redirected to another drive is.
+        string desktop = Directory.CreateDirectory(Path.Combine("/dev/shm", "desktop-" + Guid.NewGuid().ToString("N"))).FullName;
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desktop);
+        try
+        {
+            Touch(Path.Combine(Directory.CreateDirectory(Path.Combine(_frame, "Docs", "Old")).FullName, "plan.txt"));
+
+            InstanceController.RestoreDesktopItemsFrame(_frame, false);
+
+            Assert.Equal("x", File.ReadAllText(Path.Combine(desktop, "Docs", "Old", "plan.txt")));
+            Assert.Empty(Directory.GetFileSystemEntries(_frame));
+        }
+        finally { Directory.Delete(desktop, true); }
+    }
+
+    [Fact]
     public void RenameDesktopItemRenamesOriginalLinkAndMetaLine()
     {
         string notes = Touch(Path.Combine(_desktop, "Notes.txt"));
