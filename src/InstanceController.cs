@@ -1247,12 +1247,12 @@ public class InstanceController
             else if (!Path.GetExtension(name).Equals(".lnk", StringComparison.OrdinalIgnoreCase))
             {
                 string destination = Path.Combine(desktopPath, name);
-                if (File.Exists(destination))
+                if (File.Exists(destination) || Directory.Exists(destination))
                 {
                     string baseName = Path.GetFileNameWithoutExtension(destination);
                     string extension = Path.GetExtension(destination);
                     int num = 1;
-                    while (File.Exists(destination))
+                    while (File.Exists(destination) || Directory.Exists(destination))
                         destination = Path.Combine(desktopPath, $"{baseName} ({num++}){extension}");
                 }
                 try { File.Move(file, destination); } catch { }
@@ -1260,14 +1260,14 @@ public class InstanceController
         }
 
         // Every subfolder is moved to the Desktop, with " (1)", " (2)" and so on appended while a
-        // directory of that name exists, and copied when the Desktop is on another drive. A failed
+        // file or directory of that name exists, and copied when the Desktop is on another drive. A failed
         // move leaves the folder where it is.
         foreach (var dir in Directory.GetDirectories(frameFolder))
         {
             string name = Path.GetFileName(dir);
             string destination = Path.Combine(desktopPath, name);
             int num = 1;
-            while (Directory.Exists(destination))
+            while (Directory.Exists(destination) || File.Exists(destination))
                 destination = Path.Combine(desktopPath, $"{name} ({num++})");
             try { MoveDirectoryAcrossVolumes(dir, destination); } catch { }
         }
@@ -1607,14 +1607,14 @@ public class InstanceController
     /// <summary>
     /// Put a single item into a container frame. Desktop items are hidden and
     /// linked; items elsewhere are moved into the frame folder; shell items
-    /// without a file system path get a link only.
+    /// without a file system path and drive roots get a link only.
     /// </summary>
     public static void ContainerItemIntoFrame(string frameFolder, string filePath)
     {
         // Mapping comes first, so the profile folder is handled as a shell item. There are three
         // outcomes. Shell CLSID items get a link plus a HideDesktopIcons entry. Items on the
         // Desktop, or moved up to it, are hidden in place with a link and meta line. Other
-        // existing items are physically moved into the frame folder.
+        // existing items, drive roots aside, are physically moved into the frame folder.
         filePath = MapPathToVirtualCLSID(filePath);
 
         if (filePath.StartsWith("::{", StringComparison.Ordinal))
@@ -1718,7 +1718,7 @@ public class InstanceController
                 hiddenChanged = true;
             }
         }
-        else if (Directory.Exists(filePath) || File.Exists(filePath))
+        else if (parentDir != null && (Directory.Exists(filePath) || File.Exists(filePath)))
         {
             bool isDir = Directory.Exists(filePath);
             // TrimEnd removes a trailing separator so GetFileName sees the last segment. For a
@@ -1736,8 +1736,9 @@ public class InstanceController
         }
         else
         {
-            // The item does not exist as a file or folder, for example a "shell:" path. Only a
-            // link is made here, and no meta line is written for it.
+            // The item does not exist as a file or folder, for example a "shell:" path, or it is a
+            // drive root, which cannot be moved. Only a link is made here, and no meta line is
+            // written for it.
             CreateShellItemLink(lnkPath, filePath);
         }
 

@@ -77,11 +77,18 @@ public class ContainerTests : IDisposable
         Touch(Path.Combine(_frame, "report.txt"));
         Directory.CreateDirectory(Path.Combine(_frame, "Docs"));
         Touch(Path.Combine(_frame, "new.txt"));
+        // A file and a folder cannot share a name either.
+        Touch(Path.Combine(_desktop, "Notes"));
+        Directory.CreateDirectory(Path.Combine(_frame, "Notes"));
+        Directory.CreateDirectory(Path.Combine(_desktop, "todo"));
+        Touch(Path.Combine(_frame, "todo"));
 
         InstanceController.RestoreDesktopItemsFrame(_frame, false);
 
         Assert.True(File.Exists(Path.Combine(_desktop, "report (2).txt")));
         Assert.True(Directory.Exists(Path.Combine(_desktop, "Docs (1)")));
+        Assert.True(Directory.Exists(Path.Combine(_desktop, "Notes (1)")));
+        Assert.True(File.Exists(Path.Combine(_desktop, "todo (1)")));
         Assert.True(File.Exists(Path.Combine(_desktop, "new.txt")));
         Assert.Empty(Directory.GetFileSystemEntries(_frame));
     }
