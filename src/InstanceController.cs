@@ -1246,29 +1246,18 @@ public class InstanceController
             }
             else if (!Path.GetExtension(name).Equals(".lnk", StringComparison.OrdinalIgnoreCase))
             {
-                string destination = Path.Combine(desktopPath, name);
-                if (File.Exists(destination) || Directory.Exists(destination))
-                {
-                    string baseName = Path.GetFileNameWithoutExtension(destination);
-                    string extension = Path.GetExtension(destination);
-                    int num = 1;
-                    while (File.Exists(destination) || Directory.Exists(destination))
-                        destination = Path.Combine(desktopPath, $"{baseName} ({num++}){extension}");
-                }
+                string destination = MakeCollisionFreeDestination(Path.Combine(desktopPath, name), false);
                 try { File.Move(file, destination); } catch { }
             }
         }
 
         // Every subfolder is moved to the Desktop, with " (1)", " (2)" and so on appended while a
-        // file or directory of that name exists, and copied when the Desktop is on another drive. A failed
-        // move leaves the folder where it is.
+        // file or directory of that name exists (MakeCollisionFreeDestination, as for the files
+        // above), and copied when the Desktop is on another drive. A failed move leaves the folder
+        // where it is.
         foreach (var dir in Directory.GetDirectories(frameFolder))
         {
-            string name = Path.GetFileName(dir);
-            string destination = Path.Combine(desktopPath, name);
-            int num = 1;
-            while (Directory.Exists(destination) || File.Exists(destination))
-                destination = Path.Combine(desktopPath, $"{name} ({num++})");
+            string destination = MakeCollisionFreeDestination(Path.Combine(desktopPath, Path.GetFileName(dir)), true);
             try { MoveDirectoryAcrossVolumes(dir, destination); } catch { }
         }
 
