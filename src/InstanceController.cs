@@ -2131,7 +2131,7 @@ public class InstanceController
         try
         {
             var hMon = Interop.MonitorFromPoint(
-                new Interop.POINT_L { X = point.X, Y = point.Y },
+                new Interop.POINTL { X = point.X, Y = point.Y },
                 Interop.MONITOR_DEFAULTTONEAREST);
             if (hMon != IntPtr.Zero
                 && Interop.GetDpiForMonitor(hMon, Interop.MONITOR_DPI_TYPE.MDT_EFFECTIVE_DPI, out uint dpiX, out _) == 0)
