@@ -75,7 +75,7 @@ public static class VirtualVolumeService
     /// '\0' means the volume has no letter, and the label is only trimmed; a trailing tag with a
     /// different letter is part of the name and is kept.
     /// </summary>
-    private static string LabelFromDefault(string? label, char letter)
+    private static string StripLetterTag(string? label, char letter)
     {
         var t = (label ?? "").Trim();
         if (letter == '\0') return t;
@@ -171,7 +171,7 @@ public static class VirtualVolumeService
             if (r.Letter != '\0')
             {
                 UnmountLetter(r.Letter);
-                ClearVolumeLabel(r.Letter);
+                ClearLetterLabel(r.Letter);
                 Interop.SHChangeNotify(ShcneDriveRemoved, ShcnfPathWFlush, $@"{r.Letter}:\", IntPtr.Zero);
             }
             ShellNamespaceService.Unregister(id);
@@ -201,7 +201,7 @@ public static class VirtualVolumeService
             ShellNamespaceService.Rename(id, label);
             if (r.Letter != '\0')
             {
-                if (string.IsNullOrWhiteSpace(label)) ClearVolumeLabel(r.Letter);
+                if (string.IsNullOrWhiteSpace(label)) ClearLetterLabel(r.Letter);
                 else SetLetterLabel(r.Letter, label);
                 Interop.SHChangeNotify(ShcneUpdateItem, ShcnfPathWFlush, $@"{r.Letter}:\", IntPtr.Zero);
             }
@@ -233,7 +233,7 @@ public static class VirtualVolumeService
                 if (r is null || r.Letter != letter) continue;
 
                 UnmountLetter(letter);
-                ClearVolumeLabel(letter);
+                ClearLetterLabel(letter);
 
                 // The letter just unmounted is free again, but it belongs to the real drive now.
                 var free = GetAvailableLetters();
@@ -298,7 +298,7 @@ public static class VirtualVolumeService
                 if (r.Letter == '\0') continue;                 // no letter: nothing to mount
 
                 // A label carrying its own letter tag ("Name (X:)") is cleaned up in the record.
-                var stripped = LabelFromDefault(r.Label, r.Letter);
+                var stripped = StripLetterTag(r.Label, r.Letter);
                 if (!string.Equals(stripped, r.Label, StringComparison.Ordinal))
                 {
                     WriteRecord(id, r.BackingPath, stripped, r.Letter);
@@ -325,7 +325,7 @@ public static class VirtualVolumeService
                     SetLetterLabel(granted, DefaultLabel(r.Label));
                     if (granted != r.Letter)
                     {
-                        ClearVolumeLabel(r.Letter);
+                        ClearLetterLabel(r.Letter);
                         WriteRecord(id, r.BackingPath, r.Label, granted);
                         moved.Add((id, r.Label, r.Letter, granted));
                     }
@@ -555,7 +555,7 @@ public static class VirtualVolumeService
         }
     }
 
-    private static void ClearVolumeLabel(char letter)
+    private static void ClearLetterLabel(char letter)
     {
         try
         {
