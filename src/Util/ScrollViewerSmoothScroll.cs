@@ -44,6 +44,6 @@ public static class ScrollViewerSmoothScroll
             EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
         };
 
-        ((UIElement)viewer).BeginAnimation(AnimatedVerticalOffsetProperty, animation);
+        viewer.BeginAnimation(AnimatedVerticalOffsetProperty, animation);
     }
 }
