@@ -68,21 +68,21 @@ public static class DesktopOrganizerAi
         return separatorIndex >= 0 ? category.Substring(0, separatorIndex) : category;
     }
 
-    internal static string StripShortcutSuffix(string paren)
+    internal static string StripShortcutSuffix(string name)
     {
         const string shortcutSuffix = " - Shortcut";
-        return paren.EndsWith(shortcutSuffix, StringComparison.OrdinalIgnoreCase)
-            ? paren[..^shortcutSuffix.Length]
-            : paren;
+        return name.EndsWith(shortcutSuffix, StringComparison.OrdinalIgnoreCase)
+            ? name[..^shortcutSuffix.Length]
+            : name;
     }
 
-    public static List<DesktopOrganizerGroup> Classify(IReadOnlyList<(string, string)> items)
+    public static List<DesktopOrganizerGroup> Classify(IReadOnlyList<(string Name, string Kind)> items)
     {
         var result = new List<DesktopOrganizerGroup>();
         if (!DockAiModel.IsEmbeddingModelDownloaded || items.Count == 0) return result;
 
         Trace($"Classify: {items.Count} item(s) - " +
-            string.Join(" | ", items.Select((it, i) => $"{i + 1}.{it.Item1}({it.Item2})")));
+            string.Join(" | ", items.Select((it, i) => $"{i + 1}.{it.Name}({it.Kind})")));
 
         try
         {
@@ -95,7 +95,7 @@ public static class DesktopOrganizerAi
 
             for (var i = 0; i < items.Count; i++)
             {
-                var name = items[i].Item1;
+                var name = items[i].Name;
                 var docVec = EmbedDocument(embedder, StripShortcutSuffix(name));
                 var bestCategory = ClosestPrototype(docVec, prototypes);
                 var bucket = GetCategoryBucket(bestCategory);

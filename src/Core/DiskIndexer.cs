@@ -305,8 +305,8 @@ namespace obleTor.Core
             MostUsed = snapshot
                 .Select(kv => (kv.Key, kv.Value, Log: FileOpenLog.Get(kv.Key)))
                 .Where(x => x.Log.HasValue)
-                .OrderByDescending(x => x.Log.Value.Item1)   // count first
-                .ThenByDescending(x => x.Log.Value.Item2)    // then recency
+                .OrderByDescending(x => x.Log.Value.Count)
+                .ThenByDescending(x => x.Log.Value.LastOpened)
                 .Take(CategoryTakeCount)
                 .Select(x => MakeItem(x.Key, x.Value))
                 .ToList();
