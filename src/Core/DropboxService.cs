@@ -144,13 +144,13 @@ namespace obleTor.Core
                 using var req = new HttpRequestMessage(HttpMethod.Post, url);
                 req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
                 req.Content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
-                string b;
+                string body;
                 using (var resp = await client.SendAsync(req))
                 {
-                    b = await resp.Content.ReadAsStringAsync();
+                    body = await resp.Content.ReadAsStringAsync();
                     if (resp.IsSuccessStatusCode)
-                        return (true, b, null, resp.StatusCode);
-                    return (false, null, ExtractError(b, resp.StatusCode), resp.StatusCode);
+                        return (true, body, null, resp.StatusCode);
+                    return (false, null, ExtractError(body, resp.StatusCode), resp.StatusCode);
                 }
             }
             catch (Exception ex)

@@ -233,10 +233,10 @@ public static class FixedCategoryClassifier
     private static string CacheKey()
     {
         using var sha256 = SHA256.Create();
-        var schedJoined = string.Join("\n",
+        var labelsJoined = string.Join("\n",
             Categories.Select(static c => PairLabel(c.Main, c.Sub)));
         var embedSpec = DockAiModel.EmbeddingModelPath
-                        + "\ntask: classification | query: \n" + schedJoined;
+                        + "\ntask: classification | query: \n" + labelsJoined;
         return Convert.ToHexString(sha256.ComputeHash(Encoding.UTF8.GetBytes(embedSpec)));
     }
 
