@@ -48,7 +48,7 @@ public class OneDriveService : ICloudDriveService
             foreach (var item in value.EnumerateArray())
             {
                 var isFolder = item.TryGetProperty("folder", out _);
-                var entry = new CloudEntry
+                entries.Add(new CloudEntry
                 {
                     Id = item.GetProperty("id").GetString()!,
                     Name = item.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "",
@@ -59,8 +59,7 @@ public class OneDriveService : ICloudDriveService
                         ? dt
                         : null,
                     WebViewLink = item.TryGetProperty("webUrl", out var w) ? w.GetString() : null
-                };
-                entries.Add(entry);
+                });
             }
 
             return new CloudListResult
