@@ -218,7 +218,7 @@ public class InstanceController
     // ----------------------------------------------------------
     // Legacy "Drive" value names are replaced by their "Disk" counterparts.
     // ----------------------------------------------------------
-    private static void RemoveDiskRegistryValues(RegistryKey key)
+    private static void RemoveLegacyDriveValues(RegistryKey key)
     {
         // Each delete is wrapped on its own, so a failure on one value name does not stop the
         // other. Missing values are skipped before the delete is attempted.
@@ -233,7 +233,7 @@ public class InstanceController
     /// InitInstances calls it right after copying an IsDrive or DriveVolumeSerial value into its
     /// Disk property, so that value name is not met again on later loads.
     /// </summary>
-    private void DeleteOneInactiveValue(string regKeyName, string valueName)
+    private void DeleteLegacyValue(string regKeyName, string valueName)
     {
         try
         {
@@ -277,7 +277,7 @@ public class InstanceController
                     settings.SetValue("DiskVolumeSerial", instance.DiskVolumeSerial);
                 // Runs after DiskVolumeSerial is stored, so keys that still carry the Drive value
                 // names lose them on every save; WriteInstanceToKey makes the same call.
-                RemoveDiskRegistryValues(settings);
+                RemoveLegacyDriveValues(settings);
                 settings.SetValue("IsVolume", instance.IsVolume);
                 if (instance.VolumeId != null) settings.SetValue("VolumeId", instance.VolumeId);
                 if (instance.VolumeLetter != null) settings.SetValue("VolumeLetter", instance.VolumeLetter);
@@ -414,7 +414,7 @@ public class InstanceController
                 settings.SetValue("IsDisk", instance.IsDisk);
                 if (instance.DiskVolumeSerial != null)
                     settings.SetValue("DiskVolumeSerial", instance.DiskVolumeSerial);
-                RemoveDiskRegistryValues(settings);
+                RemoveLegacyDriveValues(settings);
                 settings.SetValue("IsVolume", instance.IsVolume);
                 if (instance.VolumeId != null) settings.SetValue("VolumeId", instance.VolumeId);
                 if (instance.VolumeLetter != null) settings.SetValue("VolumeLetter", instance.VolumeLetter);
@@ -780,16 +780,16 @@ public class InstanceController
 
         const uint WM_SETTINGCHANGE = 0x001A;
         const uint SMTO_ABORTIFHUNG = 2;
-        foreach (IntPtr defView in GetDesktopDefViewWindows())
+        foreach (IntPtr hwnd in GetDesktopHostWindows())
         {
             // SMTO_ABORTIFHUNG with a 2000 ms cap means a hung desktop window delays this loop by
             // at most 2 s per window instead of blocking the caller indefinitely.
-            Interop.SendMessageTimeout(defView, WM_SETTINGCHANGE, IntPtr.Zero, "Policy", SMTO_ABORTIFHUNG, 2000, out _);
+            Interop.SendMessageTimeout(hwnd, WM_SETTINGCHANGE, IntPtr.Zero, "Policy", SMTO_ABORTIFHUNG, 2000, out _);
         }
     }
 
     /// Progman (if present) followed by every top-level WorkerW window.
-    private static IEnumerable<IntPtr> GetDesktopDefViewWindows()
+    private static IEnumerable<IntPtr> GetDesktopHostWindows()
     {
         // Lazy iterator. Passing the previous WorkerW as FindWindowEx's child-after argument walks
         // the top-level WorkerW windows one by one until it returns zero. With no WorkerW, only
@@ -2851,7 +2851,7 @@ public class InstanceController
     /// <summary>
     /// Remove every registered virtual volume and orphaned shell namespace entries.
     /// </summary>
-    private static void CleanForeignVolumeEntries()
+    private static void RemoveAllVolumeEntries()
     {
         // Every volume id stored under HKCU\SOFTWARE\obleTor\Volumes is removed, whether or not a
         // frame uses it. ShellNamespaceService.RemoveOrphans is then called with an empty set.
@@ -2935,7 +2935,7 @@ public class InstanceController
         // to true and that has a Folder is restored with refreshes deferred, and then one pair of
         // refreshes is sent. bool.Parse on "True"/"False" matches how WriteInstanceToKey stores
         // bools; a value that does not parse skips only that key.
-        try { CleanForeignVolumeEntries(); }
+        try { RemoveAllVolumeEntries(); }
         catch (Exception) { }
 
         using (var instancesKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\" + appName + "\\Instances"))
@@ -3682,13 +3682,13 @@ public class InstanceController
                                     case "IsDrive":
                                         instance.IsDisk = bool.Parse(value.ToString());
                                         if (valueName == "IsDrive")
-                                            DeleteOneInactiveValue(keyName, valueName);
+                                            DeleteLegacyValue(keyName, valueName);
                                         break;
                                     case "DiskVolumeSerial":
                                     case "DriveVolumeSerial":
                                         instance.DiskVolumeSerial = value.ToString();
                                         if (valueName == "DriveVolumeSerial")
-                                            DeleteOneInactiveValue(keyName, valueName);
+                                            DeleteLegacyValue(keyName, valueName);
                                         break;
                                     case "IsVolume":
                                         instance.IsVolume = bool.Parse(value.ToString());
