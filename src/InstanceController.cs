@@ -3455,13 +3455,13 @@ public class InstanceController
         // Broadcast to every open window. Frames opened later get the setting through
         // ApplyBlurPreferenceFromRegistry.
         foreach (var window in _subWindows)
-            window.BackgroundType(toBlur);
+            window.ChangeBlur(toBlur);
     }
 
-    public void ChangeBackgroundOpacity(int num)
+    public void ChangeBackgroundOpacity(int opacity)
     {
         foreach (var window in _subWindows)
-            window.ChangeBackgroundOpacity(num);
+            window.ChangeBackgroundOpacity(opacity);
     }
 
     /// <summary>
@@ -4026,14 +4026,14 @@ public class InstanceController
 
             foreach (var window in _subWindows)
             {
-                // Runs only after every window exists, so the WonRight and WonLeft references can
-                // point at windows created later in the loop above. Each window gets
+                // Runs only after every window exists, so the RightNeighbour and LeftNeighbour
+                // references can point at windows created later in the loop above. Each window gets
                 // HandleWindowMove(true), and its two neighbours get HandleWindowMove(false).
                 window.HandleWindowMove(true);
-                if (window.WonRight != null)
-                    window.WonRight.HandleWindowMove(false);
-                if (window.WonLeft != null)
-                    window.WonLeft.HandleWindowMove(false);
+                if (window.RightNeighbour != null)
+                    window.RightNeighbour.HandleWindowMove(false);
+                if (window.LeftNeighbour != null)
+                    window.LeftNeighbour.HandleWindowMove(false);
             }
 
             // First-run path: an Instances key that exists but is empty, with no hasLaunched flag,

@@ -27,9 +27,9 @@ public partial class obleTorWindow : FluentWindow
 
     public Instance Instance { get; }
 
-    /// <summary>The frames whose right (WonLeft) or left (WonRight) edge touches this frame.</summary>
-    public obleTorWindow? WonLeft { get; private set; }
-    public obleTorWindow? WonRight { get; private set; }
+    /// <summary>The frames whose right (LeftNeighbour) or left (RightNeighbour) edge touches this frame.</summary>
+    public obleTorWindow? LeftNeighbour { get; private set; }
+    public obleTorWindow? RightNeighbour { get; private set; }
 
     private static InstanceController Controller => MainWindow._controller;
 
@@ -180,10 +180,10 @@ public partial class obleTorWindow : FluentWindow
             : title);
     }
 
-    public void ChangeBackgroundOpacity(int num)
+    public void ChangeBackgroundOpacity(int opacity)
     {
-        bool changed = Instance.Opacity != num;
-        Instance.Opacity = num;
+        bool changed = Instance.Opacity != opacity;
+        Instance.Opacity = opacity;
         ApplyBackground();
         if (changed) Controller.WriteInstanceToKey(Instance);
     }
@@ -194,7 +194,7 @@ public partial class obleTorWindow : FluentWindow
         ApplyBackground();
     }
 
-    public void BackgroundType(bool toBlur)
+    public void ChangeBlur(bool toBlur)
     {
         _blurred = toBlur;
         ApplyBlur();
@@ -304,13 +304,13 @@ public partial class obleTorWindow : FluentWindow
     /// </summary>
     public void HandleWindowMove(bool updateNeighbours)
     {
-        var oldLeft = WonLeft;
-        var oldRight = WonRight;
+        var oldLeft = LeftNeighbour;
+        var oldRight = RightNeighbour;
         var others = Controller._subWindows.Where(w => w != this && w.IsVisible).ToList();
-        WonLeft = others.FirstOrDefault(w => Math.Abs(w.Left + w.Width - Left) < 1 && OverlapsVertically(w));
-        WonRight = others.FirstOrDefault(w => Math.Abs(Left + Width - w.Left) < 1 && OverlapsVertically(w));
+        LeftNeighbour = others.FirstOrDefault(w => Math.Abs(w.Left + w.Width - Left) < 1 && OverlapsVertically(w));
+        RightNeighbour = others.FirstOrDefault(w => Math.Abs(Left + Width - w.Left) < 1 && OverlapsVertically(w));
         if (!updateNeighbours) return;
-        foreach (var w in new[] { oldLeft, oldRight, WonLeft, WonRight }.Distinct())
+        foreach (var w in new[] { oldLeft, oldRight, LeftNeighbour, RightNeighbour }.Distinct())
             w?.HandleWindowMove(false);
     }
 
