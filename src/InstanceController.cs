@@ -594,10 +594,9 @@ public class InstanceController
 
         foreach (var ve in VirtualDesktopCLSIDs)
         {
-            // ve.Item1 is the clsid element of the tuple. The verb goes under
-            // Software\Classes\CLSID\{GUID}\shell, so Explorer offers it on that particular shell
-            // item.
-            string path = @"Software\Classes\CLSID\" + ve.Item1 + @"\shell\ContainerDesktopItems";
+            // The verb goes under Software\Classes\CLSID\{GUID}\shell, so Explorer offers it on that
+            // particular shell item.
+            string path = @"Software\Classes\CLSID\" + ve.clsid + @"\shell\ContainerDesktopItems";
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(path))
             {
                 key.SetValue("", label);
@@ -622,8 +621,7 @@ public class InstanceController
         Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\Directory\shell\ContainerDesktopItems", false);
         foreach (var ve in VirtualDesktopCLSIDs)
         {
-            string clsid = ve.Item1;
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\CLSID\" + clsid + @"\shell\ContainerDesktopItems", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\CLSID\" + ve.clsid + @"\shell\ContainerDesktopItems", false);
         }
     }
 
@@ -692,7 +690,7 @@ public class InstanceController
         // Shell namespace objects on the Desktop (This PC, Network, …)
         foreach (var ve in VirtualDesktopCLSIDs)
         {
-            string path = @"Software\Classes\CLSID\" + ve.Item1 + @"\shell\ContainerHereWithObleTorItem";
+            string path = @"Software\Classes\CLSID\" + ve.clsid + @"\shell\ContainerHereWithObleTorItem";
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(path))
             {
                 key.SetValue("", label);
@@ -716,7 +714,7 @@ public class InstanceController
 
         foreach (var ve in VirtualDesktopCLSIDs)
         {
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\CLSID\" + ve.Item1 + @"\shell\ContainerHereWithObleTorItem", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\CLSID\" + ve.clsid + @"\shell\ContainerHereWithObleTorItem", false);
         }
     }
 
@@ -977,8 +975,8 @@ public class InstanceController
 
             string baseName = SanitizeFileName(GetShellDisplayName(item));
             string finalName = baseName;
-            int num = 1;
-            while (takenNames.Contains(finalName)) finalName = $"{baseName} ({num++})";
+            int number = 1;
+            while (takenNames.Contains(finalName)) finalName = $"{baseName} ({number++})";
             takenNames.Add(finalName);
 
             // Shell items are hidden through HideDesktopIcons with the refresh deferred; one
@@ -1013,7 +1011,7 @@ public class InstanceController
                     string.Equals(dir, commonDesktopPath, StringComparison.OrdinalIgnoreCase))
                 {
                     bool isDir = Directory.Exists(item);
-                    string unhiddenName = finalName + ".lnk";
+                    string linkName = finalName + ".lnk";
                     topLevelItemsChanged = true;
 
                     if (isDir)
@@ -1036,8 +1034,8 @@ public class InstanceController
                             File.SetAttributes(item, FileAttributes.Hidden | FileAttributes.System | FileAttributes.Directory);
                         }
                         catch { }
-                        CreateShellItemLink(Path.Combine(collectionDir, unhiddenName), item);
-                        newMeta.Add("HIDDEN-DIR:" + item + "|" + unhiddenName);
+                        CreateShellItemLink(Path.Combine(collectionDir, linkName), item);
+                        newMeta.Add("HIDDEN-DIR:" + item + "|" + linkName);
                     }
                     else
                     {
@@ -1054,8 +1052,8 @@ public class InstanceController
                             File.SetAttributes(item, File.GetAttributes(item) | FileAttributes.Hidden | FileAttributes.System);
                         }
                         catch { }
-                        CreateShellItemLink(Path.Combine(collectionDir, unhiddenName), item);
-                        newMeta.Add("HIDDEN-FILE:" + item + "|" + unhiddenName);
+                        CreateShellItemLink(Path.Combine(collectionDir, linkName), item);
+                        newMeta.Add("HIDDEN-FILE:" + item + "|" + linkName);
                     }
                 }
                 else
@@ -1081,13 +1079,13 @@ public class InstanceController
         // Only lines with the four known prefixes survive, so blank or unknown lines from the old
         // file are dropped on rewrite. Nothing is written when the list is empty, which avoids
         // creating a meta file for a collection that only received plain links.
-        var dedupedNew = newMeta.Where(e => e.StartsWith("CLSID:", StringComparison.Ordinal)
-                                         || e.StartsWith("SHELLNS:", StringComparison.Ordinal)
-                                         || e.StartsWith("HIDDEN-FILE:", StringComparison.Ordinal)
-                                         || e.StartsWith("HIDDEN-DIR:", StringComparison.Ordinal)).ToList();
-        if (dedupedNew.Count > 0)
+        var metaToWrite = newMeta.Where(e => e.StartsWith("CLSID:", StringComparison.Ordinal)
+                                          || e.StartsWith("SHELLNS:", StringComparison.Ordinal)
+                                          || e.StartsWith("HIDDEN-FILE:", StringComparison.Ordinal)
+                                          || e.StartsWith("HIDDEN-DIR:", StringComparison.Ordinal)).ToList();
+        if (metaToWrite.Count > 0)
         {
-            try { WriteMetaFile(metaPath, dedupedNew); } catch { }
+            try { WriteMetaFile(metaPath, metaToWrite); } catch { }
         }
     }
 
@@ -1647,8 +1645,8 @@ public class InstanceController
             Directory.GetFileSystemEntries(frameFolder).Select(Path.GetFileNameWithoutExtension),
             StringComparer.OrdinalIgnoreCase);
         string finalName = baseName;
-        int num = 1;
-        while (takenNames.Contains(finalName)) finalName = $"{baseName} ({num++})";
+        int number = 1;
+        while (takenNames.Contains(finalName)) finalName = $"{baseName} ({number++})";
         string lnkName = finalName + ".lnk";
         string lnkPath = Path.Combine(frameFolder, lnkName);
 
@@ -1758,11 +1756,11 @@ public class InstanceController
         string name = Path.GetFileName(destPath.TrimEnd(Path.DirectorySeparatorChar));
         string baseName = isDir ? name : Path.GetFileNameWithoutExtension(name);
         string extension = isDir ? "" : Path.GetExtension(name);
-        int num = 1;
+        int number = 1;
         string candidate;
         do
         {
-            candidate = Path.Combine(dir, $"{baseName} ({num++}){extension}");
+            candidate = Path.Combine(dir, $"{baseName} ({number++}){extension}");
         } while (File.Exists(candidate) || Directory.Exists(candidate));
         return candidate;
     }
@@ -2111,10 +2109,10 @@ public class InstanceController
     public string UniqueInstanceName(string baseName)
     {
         string name = baseName;
-        int ind = 1;
+        int number = 1;
         while (Instances.Any(i => string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase)) ||
                Registry.CurrentUser.OpenSubKey("SOFTWARE\\" + appName + "\\Instances\\" + name) != null)
-            name = $"{baseName}_{ind++}";
+            name = $"{baseName}_{number++}";
         return name;
     }
 
@@ -2246,8 +2244,8 @@ public class InstanceController
                 .OrderByDescending(w => w.Instance.Width * w.Instance.Height)
                 .ToList();
 
-            var stacks = new List<List<obleTor.obleTorWindow>>();
-            var cur = new List<obleTor.obleTorWindow>();
+            var stacks = new List<List<obleTorWindow>>();
+            var cur = new List<obleTorWindow>();
             double curW = 0;
             // Greedy rows: a frame joins the current row while the row width plus a 12-DIP gap
             // plus the frame still fits; otherwise it starts a new row. Example, usable width 1000
@@ -2261,7 +2259,7 @@ public class InstanceController
                 if (cur.Count > 0 && newW > usableWidth)
                 {
                     stacks.Add(cur);
-                    cur = new List<obleTor.obleTorWindow> { w };
+                    cur = new List<obleTorWindow> { w };
                     curW = thisW;
                 }
                 else
@@ -2415,8 +2413,8 @@ public class InstanceController
                 // pointer must be valid inside the ListView's own process. So 8 bytes are
                 // allocated there with VirtualAllocEx, read back with ReadProcessMemory after each
                 // message, and freed in finally.
-                var pRect = Interop.VirtualAllocEx(hProcess, IntPtr.Zero, 8, MEM_COMMIT_RESERVE, PAGE_READWRITE);
-                if (pRect == IntPtr.Zero)
+                var pPoint = Interop.VirtualAllocEx(hProcess, IntPtr.Zero, 8, MEM_COMMIT_RESERVE, PAGE_READWRITE);
+                if (pPoint == IntPtr.Zero)
                 {
                     return rects;
                 }
@@ -2441,22 +2439,22 @@ public class InstanceController
 
                     for (int i = 0; i < itemCount; i++)
                     {
-                        if (Interop.SendMessageTimeoutPtr(listView, LVM_GETITEMPOSITION, i, pRect, SMTO_ABORTIFHUNG, 200, out var positionResult) == IntPtr.Zero)
+                        if (Interop.SendMessageTimeoutPtr(listView, LVM_GETITEMPOSITION, i, pPoint, SMTO_ABORTIFHUNG, 200, out var positionResult) == IntPtr.Zero)
                             break;
 
-                        var rectBytes = new byte[8];
-                        Interop.ReadProcessMemory(hProcess, pRect, rectBytes, 8, out positionResult);
+                        var pointBytes = new byte[8];
+                        Interop.ReadProcessMemory(hProcess, pPoint, pointBytes, 8, out positionResult);
                         // Bytes 0–3 and 4–7 are the item's X and Y in ListView client pixels.
                         // ClientToScreen turns them into screen pixels, and dividing by scale
                         // gives DIPs. Every icon gets the same spacing-sized box.
-                        var pt = new Interop.POINT { X = BitConverter.ToInt32(rectBytes, 0), Y = BitConverter.ToInt32(rectBytes, 4) };
+                        var pt = new Interop.POINT { X = BitConverter.ToInt32(pointBytes, 0), Y = BitConverter.ToInt32(pointBytes, 4) };
                         Interop.ClientToScreen(listView, ref pt);
                         rects.Add(new Rect(pt.X / scale, pt.Y / scale, actualWidth, actualHeight));
                     }
                 }
                 finally
                 {
-                    Interop.VirtualFreeEx(hProcess, pRect, 0, MEM_RELEASE);
+                    Interop.VirtualFreeEx(hProcess, pPoint, 0, MEM_RELEASE);
                 }
             }
             finally
@@ -2537,7 +2535,7 @@ public class InstanceController
 
     // Create a container frame in the given rectangle, optionally seeded
     // with the selected shell items.
-    public void AddContainerHereInstance(System.Nullable<System.Windows.Rect> rect, List<string> items)
+    public void AddContainerHereInstance(Rect? rect, List<string> items)
     {
         // A null rectangle means no area was drawn, and nothing is created. The frame takes the
         // rectangle's position and size but is never smaller than 160 × 130, so a 90 × 40 drag
@@ -3235,10 +3233,10 @@ public class InstanceController
         var otherItems = new List<string>();
         // The model's own "Other" indices are added first, then every index no group placed, so
         // nothing read from the Desktop is left out.
-        var lastGroup = aiGroups.FirstOrDefault(g => string.Equals(g.Name, "Other", StringComparison.OrdinalIgnoreCase));
-        if (lastGroup != null)
+        var otherGroup = aiGroups.FirstOrDefault(g => string.Equals(g.Name, "Other", StringComparison.OrdinalIgnoreCase));
+        if (otherGroup != null)
         {
-            foreach (var idx in lastGroup.ItemIndices)
+            foreach (var idx in otherGroup.ItemIndices)
                 if (placedIdx.Add(idx)) otherItems.Add(regular[idx].raw);
         }
         for (int i = 0; i < regular.Count; i++)
