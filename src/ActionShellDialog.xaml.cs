@@ -7,13 +7,13 @@ using System.Windows.Input;
 namespace obleTor
 {
     /// <summary>
-    /// Add / Edit dialog for a "Run Shell" Folder Action. Captures a display name,
+    /// Add / Edit dialog for a "Run Shell" frame action. Captures a display name,
     /// the interpreter (PowerShell / cmd.exe / bash), the command text, an optional
-    /// working directory, and the timeout knobs. The caller wraps the returned
-    /// <see cref="ActionItem"/> in a folder rule.
+    /// working directory, and the timeout knobs. The caller adds the returned
+    /// <see cref="ActionItem"/> to the frame's action store.
     /// </summary>
     /// <remarks>
-    /// Layout: <c>actionshelldialog.xaml</c>; <see cref="InitializeComponent"/>
+    /// Layout: <c>ActionShellDialog.xaml</c>; <see cref="InitializeComponent"/>
     /// binds each named element to its matching backing field.
     /// </remarks>
     public partial class ActionShellDialog : Wpf.Ui.Controls.FluentWindow
