@@ -35,9 +35,9 @@ public partial class DockAIWindow : FluentWindow
             long freeBytes = GetFreeBytesForModelDisk();
             double freeMB = freeBytes / (1024.0 * 1024.0);
             FreeSpaceTextBlock.Text = $"Free disk space: {freeMB:N0} MB";
-            if (freeBytes < 400L * 1024 * 1024)
+            if (freeBytes < DockAiModel.DefaultEmbeddingModelRequiredFreeBytes)
             {
-                StatusTextBlock.Text = $"Not enough free disk space to download the AI model ({400L:N0} MB required).";
+                StatusTextBlock.Text = $"Not enough free disk space to download the AI model ({DockAiModel.DefaultEmbeddingModelRequiredFreeBytes / (1024 * 1024):N0} MB required).";
                 DownloadButton.IsEnabled = false;
             }
             else
