@@ -57,7 +57,7 @@ public partial class VaultSetupDialog : FluentWindow
 
         // Key derivation is deliberately slow (300k iterations), so run it off
         // the UI thread.
-        var result = await System.Threading.Tasks.Task.Run(() => VaultCryptoService.CreateVault(password, 300000));
+        var result = await System.Threading.Tasks.Task.Run(() => VaultCryptoService.CreateVault(password, VaultCryptoService.DefaultIterations));
 
         SetBusy(false);
 
