@@ -56,12 +56,12 @@ public partial class MapDialog : Wpf.Ui.Controls.FluentWindow
             return;
         }
         // Push existing pins down to the map.
-        var pinsJson = new List<object>();
+        var pins = new List<object>();
         foreach (var pin in _item.MapPins)
         {
-            pinsJson.Add(new { id = pin.Id, lat = pin.Lat, lng = pin.Lng, label = pin.Label });
+            pins.Add(new { id = pin.Id, lat = pin.Lat, lng = pin.Lng, label = pin.Label });
         }
-        string json = JsonSerializer.Serialize(pinsJson);
+        string json = JsonSerializer.Serialize(pins);
         MapWebView.CoreWebView2.ExecuteScriptAsync($"window.loadPins({json});");
     }
 

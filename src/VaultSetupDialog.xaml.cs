@@ -7,20 +7,20 @@ namespace obleTor;
 
 /// <summary>
 /// Create-vault dialog. Asks for a new master password (twice),
-/// generates the anchor (VMK) at random, derives a key from the password, wraps
-/// the vault key, and hands the anchor, the salt, the iteration count and the
+/// generates the vault master key (VMK) at random, derives a key from the password, wraps
+/// the vault key, and hands the VMK, the salt, the iteration count and the
 /// wrapped key back to the caller.
 /// </summary>
 public partial class VaultSetupDialog : FluentWindow
 {
     private const int MinPasswordLength = 8;
 
-    /// <summary>The generated anchor (VMK). Present only when <see cref="Window.DialogResult"/> is true.</summary>
+    /// <summary>The generated vault master key (VMK). Present only when <see cref="Window.DialogResult"/> is true.</summary>
     public byte[] Vmk { get; private set; }
     /// <summary>Salt used for KEK derivation, to persist alongside the wrapped key.</summary>
     public byte[] Salt { get; private set; }
     public int Iterations { get; private set; }
-    /// <summary>The anchor hidden behind the password.</summary>
+    /// <summary>The VMK hidden behind the password.</summary>
     public byte[] WrappedKey { get; private set; }
 
     public VaultSetupDialog()

@@ -6,7 +6,7 @@ using obleTor.Util;
 namespace obleTor;
 
 /// <summary>
-/// Password prompt for unlocking an existing vault. Returns the recovered anchor
+/// Password prompt for unlocking an existing vault. Returns the recovered vault master key
 /// (<see cref="UnwrappedVmk"/>) on success so the caller can decrypt that instance's
 /// notes; on a wrong password or a missing password, the prompt stays open until
 /// the user either enters the right one or cancels.
@@ -26,7 +26,7 @@ public partial class VaultUnlockDialog : FluentWindow
     private const int BaseLockoutSeconds = 5;
     private const int MaxLockoutSeconds = 60;
 
-    /// <summary>The recovered anchor. Non-null only when <see cref="Window.DialogResult"/> is true.</summary>
+    /// <summary>The recovered vault master key. Non-null only when <see cref="Window.DialogResult"/> is true.</summary>
     public byte[]? UnwrappedVmk { get; private set; }
 
     public VaultUnlockDialog(Instance instance)
@@ -83,11 +83,11 @@ public partial class VaultUnlockDialog : FluentWindow
 
         SetBusy(true);
 
-        byte[]? vault = await System.Threading.Tasks.Task.Run(() => VaultCryptoService.UnlockVault(password, salt, wrappedKey, iterations));
+        byte[]? vmk = await System.Threading.Tasks.Task.Run(() => VaultCryptoService.UnlockVault(password, salt, wrappedKey, iterations));
 
         SetBusy(false);
 
-        if (vault is null)
+        if (vmk is null)
         {
             RegisterFailedAttempt();
             return;
@@ -95,7 +95,7 @@ public partial class VaultUnlockDialog : FluentWindow
 
         _instance.VaultFailedUnlockAttempts = 0;
         _instance.VaultLockoutUntil = null;
-        UnwrappedVmk = vault;
+        UnwrappedVmk = vmk;
         DialogResult = true;
         Close();
     }
